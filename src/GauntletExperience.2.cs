@@ -1,0 +1,46 @@
+using RoR2;
+using UnityEngine;
+
+namespace BazaarGauntlet
+{
+    internal static class GauntletExperience
+    {
+        internal static void Install()
+        {
+            On.RoR2.DeathRewards.OnKilledServer += EnemyKilled;
+            On.RoR2.ExperienceManager.AwardExperience += Award;
+        }
+
+        private static GauntletController activeDeath;
+
+        private static void EnemyKilled(On.RoR2.DeathRewards.orig_OnKilledServer original, DeathRewards rewards, DamageReport report)
+        {
+            GauntletController controller = GauntletController.Current;
+            if (!UnityEngine.Networking.NetworkServer.active || !controller || report == null || report.victimTeamIndex == TeamIndex.Player) {
+                original(rewards, report); return;
+            }
+            GauntletController previous = activeDeath; activeDeath = controller;
+            try { original(rewards, report); } finally { activeDeath = previous; }
+        }
+
+        private static void Award(On.RoR2.ExperienceManager.orig_AwardExperience original, ExperienceManager manager, Vector3 position, CharacterBody body, ulong amount)
+        {
+            if (UnityEngine.Networking.NetworkServer.active && activeDeath && activeDeath == GauntletController.Current &&
+                body && body.master && body.master.teamIndex == TeamIndex.Player) {
+                amount = activeDeath.Experience.Scale(amount);
+            }
+            original(manager, position, body, amount);
+        }
+    }
+
+    internal sealed class GauntletExperiencePolicy
+    {
+        private bool halfPending;
+        internal ulong Scale(ulong amount)
+        {
+            ulong bonus = amount / 2;
+            if ((amount & 1) != 0) { if (halfPending) bonus++; halfPending = !halfPending; }
+            return amount <= ulong.MaxValue - bonus ? amount + bonus : ulong.MaxValue;
+        }
+    }
+}
