@@ -680,7 +680,8 @@ namespace BazaarGauntlet
             TKey key,
             Func<TItem> roll,
             Func<TItem, bool> valid,
-            out TItem item)
+            out TItem item,
+            int slots)
         {
             item = default(TItem);
             if (!grants.TryGetValue(key, out Grant grant))
@@ -688,7 +689,7 @@ namespace BazaarGauntlet
                 grant = new Grant();
                 grants.Add(key, grant);
             }
-            if (grant.Given >= GauntletStarterPolicy.Items)
+            if (grant.Given >= slots)
             {
                 return false;
             }
@@ -717,11 +718,11 @@ namespace BazaarGauntlet
             return true;
         }
 
-        internal bool Announce(IEnumerable<TKey> participants)
+        internal bool Announce(IEnumerable<TKey> participants, Func<TKey, int> slots)
         {
             TKey[] keys = participants.Distinct().ToArray();
             if (keys.Length == 0 ||
-                keys.Any(key => Given(key) < GauntletStarterPolicy.Items) ||
+                keys.Any(key => Given(key) < slots(key)) ||
                 keys.All(announced.Contains))
             {
                 return false;

@@ -85,7 +85,7 @@ namespace BazaarGauntlet
                 .Where(body => body && body.healthComponent
                     && body.healthComponent.alive && (!viewer
                         || body.GetVisibilityLevel(viewer)
-                        != VisibilityLevel.Visible))
+                        == VisibilityLevel.Visible))
                 .OrderBy(body => (body.corePosition - origin).sqrMagnitude)
                 .FirstOrDefault();
         }
@@ -119,7 +119,7 @@ namespace BazaarGauntlet
                             && alreadyTarget.healthComponent
                             && alreadyTarget.healthComponent.alive
                             && alreadyTarget.GetVisibilityLevel(brain.body)
-                            != VisibilityLevel.Visible
+                            == VisibilityLevel.Visible
                             && (alreadyTarget.corePosition
                                 - brain.body.corePosition)
                             .sqrMagnitude < 18f * 18f) target = alreadyTarget;

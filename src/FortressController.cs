@@ -61,6 +61,7 @@ namespace BazaarGauntlet
 
         internal void RoundEnded()
         {
+            Owner.Meta.RoundCleared();
             if (Owner.CollectLoot) Owner.PortalLoot.RoundCleared();
             State.Revision++; ClearStragglers();
             StartCoroutine(SettleSummons());

@@ -9,8 +9,6 @@ using RoR2;
 using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
-using BazaarGauntlet.Entities;
-using BazaarGauntlet.Networking;
 
 namespace BazaarGauntlet;
 

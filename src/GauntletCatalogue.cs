@@ -115,7 +115,7 @@ internal static class GauntletCatalogue
     internal static CharacterSpawnCard Boss(GauntletController owner, bool fallback = false, CharacterSpawnCard previous = null)
     {
         int round = owner.Flow.Round, cycle = owner.Flow.Cycle;
-        bool greatTier = owner.Flow.BossKind != GauntletMilestoneKind.Ordinary && !fallback && great.Count > 0;
+        bool greatTier = owner.Flow.BossKind != GauntletBossKind.Ordinary && !fallback && great.Count > 0;
         var source = greatTier ? great : bosses;
         var live = source.Where(entry => entry.Alive).ToArray();
         if (live.Length == 0) throw new InvalidOperationException("No live enabled boss cards remain.");

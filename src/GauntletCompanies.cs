@@ -231,7 +231,7 @@ internal sealed partial class GauntletCompanies : MonoBehaviour {
     private void FixedUpdate() {
         // Nothing runs during modifier selection, so deployments are neither reconciled nor
         // withdrawn and no snapshots are sent then.
-        if (!NetworkServer.active || !owner || owner.Flow.Phase == SpireFlow.BurdenPhase.ModifierSelect) return;
+        if (!NetworkServer.active || !owner || owner.Flow.Phase == GauntletPhase.Idle) return;
         RefreshCapacity();
         // The request-rate table is keyed by connection instance, so prune departed players
         // here rather than allowing abnormal disconnects to retain stale transports.

@@ -10,6 +10,10 @@ using UnityEngine;
 using UnityEngine.Networking;
 namespace BazaarGauntlet { internal static class GauntletCompanyDamage { private static ItemDef marker;
     /// <summary>
+    /// Registers the hidden marker item, then hooks deployables and stat recalculation.
+    /// </summary>
+    internal static void Register(){marker=ScriptableObject.CreateInstance<ItemDef>();marker.name="BazaarGauntletCompanyDamage";marker.deprecatedTier=ItemTier.NoTier;marker.hidden=true;marker.canRemove=false;ContentAddition.AddItemDef(marker);On.RoR2.CharacterMaster.AddDeployable+=Deploy;RecalculateStatsAPI.GetStatCoefficients+=Recalculate;}
+    /// <summary>
     /// Commanders 4 to 9 map to profiles; any other commander gets 0 and keeps its normal damage.
     /// For commander 8's leader, special-skill drivers limited to below full health become usable
     /// at any health.

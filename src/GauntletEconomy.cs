@@ -31,7 +31,7 @@ internal sealed class GauntletEconomy : MonoBehaviour {
         // For cycle 2, round 3 the key is 13. Keys keep rising across cycles, which is how
         // GauntletRoundIncome rejects replays.
         long round = (owner.Flow.Cycle - 1) * 10L + owner.Flow.Round;
-        var players = PlayerCharacterMasterController.instances.Where(p => p && p.isConnected && p.master).Select(p => p.master.netId.Value);
+        var players = PlayerCharacterMasterController.instances.Where(p => p && p.isConnected && p.master).Select(p => (ulong)p.master.netId.Value);
         if (!income.Complete(round, players)) return;
         uint amount = owner.Shop.ClearReward(items);
         income.Price(amount);

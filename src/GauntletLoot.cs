@@ -133,7 +133,7 @@ namespace BazaarGauntlet
             {
                 if (!player.isConnected) continue;
                 // Generic bosses pay from the small-chest table, other boss kinds in greens.
-                var table = (BossKind)owner.Flow.BossKind == BossKind.Generic ? normalChest : greenReward;
+                var table = owner.Flow.BossKind == GauntletBossKind.Ordinary ? normalChest : greenReward;
                 // Each player separately has a 24% chance to draw from the boss's own table when
                 // one was recorded. A roll of .2 uses it, and .3 keeps the tier table. Every
                 // player consumes RNG draws, so player order changes results.

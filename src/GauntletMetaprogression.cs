@@ -67,7 +67,7 @@ internal sealed class GauntletMetaprogression : MonoBehaviour {
  /// GauntletMetaPolicy.Labors. The announcement is skipped when the saved career already has the
  /// feat, but the feat is still recorded and sent for this run.
  /// </summary>
- private void Earn(CharacterMaster master,Participant p,string id){ if(!master||!p.Labors.Add(id))return; var l=GauntletMetaPolicy.Labors.First(v=>v.Id==id); if(!p.Career.Labors.Contains(id))GauntletPortals.Announce($"{Util.GetBestMasterName(master)} accomplished the Feat <color=#e8c06b>{l.Name}</color>! +{l.Reward} Glory"); var user=master.playerCharacterMasterController?.networkUser; if(user)Send(user,p); }
+ private void Earn(CharacterMaster master,Participant p,string id){ if(!master||!p.Labors.Add(id))return; var l=GauntletMetaPolicy.Labors.First(v=>v.id==id); if(!p.Career.Labors.Contains(id))GauntletPortals.Announce($"{Util.GetBestMasterName(master)} accomplished the Feat <color=#e8c06b>{l.name}</color>! +{l.reward} Glory"); var user=master.playerCharacterMasterController?.networkUser; if(user)Send(user,p); }
  /// <summary>
  /// Decor is replaced only when its contents differ, so an equal array keeps the existing
  /// reference.
@@ -112,7 +112,7 @@ internal sealed class GauntletMetaprogression : MonoBehaviour {
  /// The opening company is granted once per run, and only after the arena is ready. The status loop
  /// is throttled by unscaled time, so it keeps running while the game is paused or slowed.
  /// </summary>
- private void FixedUpdate(){ if(!NetworkServer.active||!owner||owner.ShuttingDown||owner.Flow.Phase==ArenaPhase.SelectPlayers)return; foreach(var c in PlayerCharacterMasterController.instances)if(c&&c.isConnected&&c.networkUser&&c.master&&Ready(c.networkUser)){ var p=For(c.networkUser); if(p.Career.Barracks>=1&&!p.OpeningCompany&&owner.ArenaReady&&GauntletCompanies.Available(p.Career.Company,owner.Run)){p.OpeningCompany=true;owner.Companies.Council.Grant(c.master.netId.Value,p.Career.Company,Capacity(c.master));} } if(Time.unscaledTime<nextStatus)return; nextStatus=Time.unscaledTime+1f; foreach(var user in NetworkUser.readOnlyInstancesList){ var p=For(user); if(p==null)continue; if(user.master){ int active=owner.Companies.Council.Accounts.Where(a=>a.Key==user.master.netId.Value).Select(a=>a.Value.Active).DefaultIfEmpty(0).First(); if(active>=1)Earn(user.master,p,"strategos"); if(active>=2)Earn(user.master,p,"warhost"); } Send(user,p);} }
+ private void FixedUpdate(){ if(!NetworkServer.active||!owner||owner.ShuttingDown||owner.Flow.Phase==GauntletPhase.Idle)return; foreach(var c in PlayerCharacterMasterController.instances)if(c&&c.isConnected&&c.networkUser&&c.master&&Ready(c.networkUser)){ var p=For(c.networkUser); if(p.Career.Barracks>=1&&!p.OpeningCompany&&owner.ArenaReady&&GauntletCompanies.Available(p.Career.Company,owner.Run)){p.OpeningCompany=true;owner.Companies.Council.Grant(c.master.netId.Value,p.Career.Company,Capacity(c.master));} } if(Time.unscaledTime<nextStatus)return; nextStatus=Time.unscaledTime+1f; foreach(var user in NetworkUser.readOnlyInstancesList){ var p=For(user); if(p==null)continue; if(user.master){ int active=owner.Companies.Council.Accounts.Where(a=>a.Key==user.master.netId.Value).Select(a=>a.Value.Active).DefaultIfEmpty(0).First(); if(active>=1)Earn(user.master,p,"strategos"); if(active>=2)Earn(user.master,p,"warhost"); } Send(user,p);} }
  /// <summary>
  /// Patronage is reported only while tier 0 is still free this round, and as 0 otherwise. Remote is
  /// updated before the send.

@@ -157,7 +157,7 @@ internal sealed class GauntletPortalLoot : MonoBehaviour
             bool commandCube = picker.name.IndexOf("CommandCube", StringComparison.OrdinalIgnoreCase) >= 0;
             if (!commandCube && !optionPrefab)
                 optionPrefab = Addressables.LoadAssetAsync<GameObject>(
-                    GameAssetPathsBetter.RoR2_DLC1_OptionPickup.OptionPickup_prefab).WaitForCompletion();
+                    RoR2BepInExPack.GameAssetPathsBetter.RoR2_DLC1_OptionPickup.OptionPickup_prefab).WaitForCompletion();
             // Command-cube pickers are recreated with the command cube prefab and all others with
             // the option pickup prefab; if the chosen prefab is missing, the picker is left in
             // place.

@@ -357,7 +357,7 @@ namespace BazaarGauntlet
             GauntletCompanies.View companies = gauntlet.Companies.For(user?.cachedMaster);
             long renown = companies != null ? companies.Renown : 0L;
             int active = companies != null ? companies.Companies.Count(company => !company.Fallen) : 0;
-            int capacity = gauntlet.Companies.Capacity;
+            int capacity = companies != null ? companies.Capacity : gauntlet.Companies.Capacity;
             string menuKey = GauntletConfig.CommandMenuKey.Value.MainKey.ToString();
             renownLabel.text = $"RENOWN {renown:N0}   ·   COMPANIES {active}/{capacity}   ·   [{menuKey}] WAR COUNCIL";
             if (council && council.activeSelf)

@@ -1,0 +1,4 @@
+namespace BazaarGauntlet
+{
+    internal enum FortressEnemyRole { Commander, Breaker, Saboteur, Raider, Assault }
+}

@@ -1,0 +1,4 @@
+namespace BazaarGauntlet
+{
+    internal enum GauntletBossKind { Ordinary, Great, Final }
+}
