@@ -114,7 +114,9 @@ string Label(GameObject target)
 {
     var purchase = target.GetComponent<PurchaseInteraction>();
     var pickup = target.GetComponent<GenericPickupController>();
-    return target.name + (purchase ? " " + Language.GetString(purchase.displayNameToken) : "") + (pickup ? " " + PickupName(pickup.pickup.pickupIndex) : "");
+    var slot = target.GetComponent<GauntletShopTag>();
+    return target.name + (purchase ? " " + Language.GetString(purchase.displayNameToken) : "") + (pickup ? " " + PickupName(pickup.pickup.pickupIndex) : "")
+        + (slot ? $" (slot {slot.Slot}: {PickupName(slot.Offer.pickupIndex)}" + (purchase ? $", {purchase.cost} {purchase.costType})" : ")") : "");
 }
 
 string PickupName(PickupIndex index)

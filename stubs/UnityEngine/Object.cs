@@ -407,7 +407,6 @@ namespace UnityEngine
                 m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
             return cache[(type, name)] = m;
         }
-        internal static bool Has(object o, string name) => Find(o.GetType(), name) != null;
         internal static void Call(object o, string name)
         {
             var m = Find(o.GetType(), name);
@@ -424,7 +423,6 @@ namespace UnityEngine
     // Stand-in only: the frame loop that the host and the tests drive.
     public static partial class EngineLoop
     {
-        public static event Action BeforeUpdate, AfterFrame;
         static float fixedAccumulator;
         static IEnumerable<MonoBehaviour> Live() => GameObject.objects.ToList().Where(g => g.alive && g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>().ToList());
         static bool Runs(MonoBehaviour b) => !b.destroyed && b.enabled && b.awoken && b.go.alive && b.go.activeInHierarchy;
@@ -444,11 +442,9 @@ namespace UnityEngine
                 try { Each("FixedUpdate"); } finally { Time.inFixedTimeStep = false; Time.deltaTime = seconds * Time.timeScale; }
                 Starts();
             }
-            BeforeUpdate?.Invoke();
             Each("Update");
             foreach (var b in Live().ToList()) if (!b.destroyed && b.awoken && b.go.activeInHierarchy) { b.RunInvokes(); if (!b.destroyed) b.RunRoutines(); }
             Each("LateUpdate");
-            AfterFrame?.Invoke();
             Object.ProcessDestroys(false);
             Input.EndFrame();
         }
@@ -458,7 +454,7 @@ namespace UnityEngine
         {
             Object.ProcessDestroys(true);
             foreach (var g in GameObject.objects.Where(g => !g.destroyed && !g.isPrefab && g.transform.parent is null).ToList()) Object.DestroyNow(g);
-            Time.ResetClock(); fixedAccumulator = 0; Input.EndFrame();
+            Time.ResetClock(); fixedAccumulator = 0; Input.ReleaseAll();
             Networking.NetworkServer.ResetSpawned();
         }
     }

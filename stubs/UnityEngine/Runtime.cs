@@ -139,6 +139,7 @@ namespace UnityEngine
         public static void Hold(KeyCode key) { if (held.Add(key)) down.Add(key); }
         public static void Release(KeyCode key) { if (held.Remove(key)) up.Add(key); }
         internal static void EndFrame() { down.Clear(); up.Clear(); }
+        internal static void ReleaseAll() { EndFrame(); held.Clear(); }
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKey(KeyCode key) => down.Contains(key) || held.Contains(key);
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);

@@ -63,10 +63,12 @@ namespace RoR2
             ContentManager.allLoadedContentPacks.Add(pack);
 
             var commando = Body("CommandoBody", "COMMANDO_BODY_NAME", "Commando", 110, 33, 12, 7, 0, HullClassification.Human, false, false, .5f);
+            commando.AddComponent<Interactor>();
             defaultSurvivor = ScriptableObject.CreateInstance<SurvivorDef>();
             defaultSurvivor.name = defaultSurvivor.cachedName = "Commando"; defaultSurvivor.bodyPrefab = defaultSurvivor.displayPrefab = commando; defaultSurvivor.displayNameToken = "COMMANDO_BODY_NAME";
             SurvivorCatalog.Register(defaultSurvivor);
             var huntress = Body("HuntressBody", "HUNTRESS_BODY_NAME", "Huntress", 90, 27, 12, 7, 0, HullClassification.Human, false, false, .5f);
+            huntress.AddComponent<Interactor>();
             var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
             survivor.name = survivor.cachedName = "Huntress"; survivor.bodyPrefab = survivor.displayPrefab = huntress; survivor.displayNameToken = "HUNTRESS_BODY_NAME";
             SurvivorCatalog.Register(survivor);
