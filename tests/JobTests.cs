@@ -1,0 +1,42 @@
+using System.IO;
+using System.Linq;
+using RoR2;
+using Xunit;
+
+namespace BazaarGauntlet.Tests;
+
+[Collection("game")]
+public class LoadTests
+{
+    [Fact]
+    public void LoadWritesTheConfigAndRegistersASelectableMode()
+    {
+        var config = File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, GauntletPlugin.Guid + ".cfg"));
+        Assert.Contains("AllowEndlessContinuation", config);
+        Assert.True(GameModeCatalog.GetGameModePrefabComponent(GameModeCatalog.FindGameModeIndex(GauntletMode.PrefabName)).userPickable);
+        Assert.Equal("ArenaGauntlet", Language.GetString("BAZAAR_GAUNTLET_NAME"));
+        Assert.True(RiskOfOptions.ModSettingsManager.Mods.ContainsKey(GauntletPlugin.Guid));
+    }
+}
+
+[Collection("game")]
+public class RoundTests
+{
+    [Fact]
+    public void ARunReachesTheArenaFightsRoundOneAndOpensTheShop()
+    {
+        var owner = Game.Arena(2);
+        Assert.Equal("golemplains", SceneInfo.instance.sceneDef.cachedName);
+        Assert.Equal(GauntletPhase.Horde, owner.Flow.Phase);
+        Assert.True(owner.Fortress.IsCombat);
+        Assert.All(PlayerCharacterMasterController.instances, p => Assert.True(p.master.money >= (uint)owner.StartingGold));
+        Game.Step(3f);
+        Assert.InRange(owner.Spawned, 1, owner.SpawnQuota);
+        Game.ClearPhase(owner);
+        Assert.Equal(GauntletPhase.Boss, owner.Flow.Phase);
+        Game.ClearPhase(owner);
+        Assert.Equal(GauntletPhase.AwaitingExit, owner.Flow.Phase);
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<GauntletShopTag>(), tag => tag.Slot == 24);
+        Game.End();
+    }
+}
