@@ -92,6 +92,7 @@ namespace UnityEngine
         internal static void Remap(object target, Dictionary<Object, Object> map)
         {
             object M(object e) => e is Object eo && map.TryGetValue(eo, out var n) ? n : e;
+            object fresh = null;
             const BindingFlags F = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             for (Type t = target.GetType(); t != null && t != typeof(Object); t = t.BaseType)
                 foreach (var f in t.GetFields(F))
@@ -114,6 +115,18 @@ namespace UnityEngine
                             var items = e.Cast<object>().Select(M); if (def == typeof(Stack<>)) items = items.Reverse();
                             var arr = Array.CreateInstance(vt.GetGenericArguments()[0], items.Count()); int i = 0; foreach (var x in items) arr.SetValue(x, i++);
                             f.SetValue(target, cmp != null ? Activator.CreateInstance(vt, arr, cmp) : Activator.CreateInstance(vt, arr));
+                        }
+                    }
+                    else if (!(v is IEnumerable))
+                    {
+                        // A plain object is copied only where the engine serializes it; any other field gets the value
+                        // that a new instance's initializer gives it, as the engine constructs the copy afresh.
+                        if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsNotSerialized && ft.IsSerializable)
+                            f.SetValue(target, typeof(object).GetMethod("MemberwiseClone", F).Invoke(v, null));
+                        else if (target is Component)
+                        {
+                            if (fresh == null) { fresh = Activator.CreateInstance(target.GetType(), true); ((Object)fresh).destroyed = true; }
+                            f.SetValue(target, f.GetValue(fresh));
                         }
                     }
                 }
