@@ -110,7 +110,7 @@ namespace RoR2.UI
         public void PreCull() => onUICameraPreCull?.Invoke(this);
     }
 
-    // Lists the current objective lines from the enabled objective providers.
+    // Lists the current objective lines from the enabled objective providers and shows them in its text.
     public partial class ObjectivePanelController : MonoBehaviour
     {
         public readonly List<string> objectiveLines = new();
@@ -118,6 +118,8 @@ namespace RoR2.UI
         {
             objectiveLines.Clear();
             objectiveLines.AddRange(GenericObjectiveProvider.instancesList.Where(p => p && p.isActiveAndEnabled && !string.IsNullOrEmpty(p.objectiveToken)).Select(p => Language.GetString(p.objectiveToken)));
+            var text = GetComponent<TextMeshProUGUI>();
+            if (text) text.text = objectiveLines.Count > 0 ? "OBJECTIVE: " + string.Join(" / ", objectiveLines) : "";
         }
     }
 
@@ -129,7 +131,9 @@ namespace RoR2.UI
         public LocalUser localUserViewer;
         public CameraRigController cameraRigController;
         public ObjectivePanelController objectivePanelController;
+        public TextMeshProUGUI moneyText;
         void OnEnable() => list.Add(this);
+        void Update() { var master = localUserViewer?.cachedMaster; if (moneyText) moneyText.text = "$" + (master ? master.money : 0); }
         void OnDisable() => list.Remove(this);
 
         static GameObject Child(Transform parent, string name, params Type[] types)
@@ -155,11 +159,11 @@ namespace RoR2.UI
             var panel = Child(main.transform, "MainUIArea");
             var money = Child(panel.transform, "MoneyText", typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
             money.text = "$0";
-            var objectives = Child(panel.transform, "ObjectivePanel", typeof(ObjectivePanelController));
+            var objectives = Child(panel.transform, "ObjectivePanel", typeof(TextMeshProUGUI), typeof(ObjectivePanelController));
             if (Run.instance && Run.instance.uiPrefab) UnityEngine.Object.Instantiate(Run.instance.uiPrefab, panel.transform, false);
             var hud = root.AddComponent<HUD>();
             hud.mainContainer = main; hud.mainUIPanel = panel; hud.localUserViewer = viewer; hud.cameraRigController = cameraRig;
-            hud.objectivePanelController = objectives.GetComponent<ObjectivePanelController>();
+            hud.objectivePanelController = objectives.GetComponent<ObjectivePanelController>(); hud.moneyText = money;
             return hud;
         }
         public static void DestroyAll()
