@@ -17,6 +17,8 @@ namespace RoR2
         public EquipmentIndex currentEquipmentIndex { get; private set; } = EquipmentIndex.None;
         public EquipmentLocation activeEquipmentLocation => default;
         public event Action onInventoryChanged;
+        // A change re-derives the stats of the owner's body, as the game's master does on its inventory's change.
+        void Changed() { onInventoryChanged?.Invoke(); if (GetComponent<CharacterMaster>() is CharacterMaster m && m.GetBody() is CharacterBody b && b) b.RecalculateStats(); }
 
         void Awake() { stacks = Array.Empty<int>(); itemAcquisitionOrder = new(); } // a copied prefab must not share them
         static bool Valid(ItemIndex i) => ItemCatalog.GetItemDef(i) != null;
@@ -33,7 +35,7 @@ namespace RoR2
             if (stacks.Length < ItemCatalog.itemCount) Array.Resize(ref stacks, ItemCatalog.itemCount);
             if (stacks[(int)itemIndex] == 0) itemAcquisitionOrder.Add(itemIndex);
             stacks[(int)itemIndex] += count;
-            onInventoryChanged?.Invoke();
+            Changed();
         }
         public void GiveItemPermanent(ItemDef itemDef, int count = 1) { if (itemDef) GiveItemPermanent(itemDef.itemIndex, count); }
         public void GiveItem(ItemIndex itemIndex, int count = 1) => GiveItemPermanent(itemIndex, count);
@@ -45,7 +47,7 @@ namespace RoR2
             if (have <= 0 || count <= 0) return;
             stacks[(int)itemIndex] = Math.Max(0, have - count);
             if (stacks[(int)itemIndex] == 0) itemAcquisitionOrder.Remove(itemIndex);
-            onInventoryChanged?.Invoke();
+            Changed();
         }
         public void RemoveItemPermanent(ItemDef itemDef, int count = 1) { if (itemDef) RemoveItemPermanent(itemDef.itemIndex, count); }
         public void RemoveItem(ItemIndex itemIndex, int count = 1) => RemoveItemPermanent(itemIndex, count);
@@ -55,7 +57,7 @@ namespace RoR2
         {
             if (currentEquipmentIndex == newEquipmentIndex) return;
             currentEquipmentIndex = EquipmentCatalog.GetEquipmentDef(newEquipmentIndex) ? newEquipmentIndex : EquipmentIndex.None;
-            onInventoryChanged?.Invoke();
+            Changed();
         }
 
         // Moves up to maxToTransform permanent stacks of one item into another item (or into nothing).
