@@ -17,6 +17,25 @@ public class LoadTests
         Assert.Equal("ArenaGauntlet", Language.GetString("BAZAAR_GAUNTLET_NAME"));
         Assert.True(RiskOfOptions.ModSettingsManager.Mods.ContainsKey(GauntletPlugin.Guid));
     }
+
+    [Fact]
+    public void SettingsEntriesWaitForTheOptionsPlugin()
+    {
+        var options = BepInEx.Bootstrap.Chainloader.PluginInfos["com.rune580.riskofoptions"];
+        var entries = RiskOfOptions.ModSettingsManager.Mods[GauntletPlugin.Guid];
+        BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("com.rune580.riskofoptions");
+        RiskOfOptions.ModSettingsManager.Mods.Remove(GauntletPlugin.Guid);
+        try
+        {
+            GauntletOptions.Register();
+            Assert.False(RiskOfOptions.ModSettingsManager.Mods.ContainsKey(GauntletPlugin.Guid));
+        }
+        finally
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos["com.rune580.riskofoptions"] = options;
+            RiskOfOptions.ModSettingsManager.Mods[GauntletPlugin.Guid] = entries;
+        }
+    }
 }
 
 [Collection("game")]
