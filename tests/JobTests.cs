@@ -49,13 +49,48 @@ public class RoundTests
         Assert.Equal(GauntletPhase.Horde, owner.Flow.Phase);
         Assert.True(owner.Fortress.IsCombat);
         Assert.All(PlayerCharacterMasterController.instances, p => Assert.True(p.master.money >= (uint)owner.StartingGold));
-        Game.Step(3f);
-        Assert.InRange(owner.Spawned, 1, owner.SpawnQuota);
+        foreach (var player in PlayerCharacterMasterController.instances) player.master.GetBody().healthComponent.godMode = true;
+        for (int i = 0; i < 40; i++)
+        {
+            Game.Step(0.5f);
+            Assert.InRange(TeamComponent.GetTeamMembers(TeamIndex.Monster).Count(t => t.body.healthComponent.alive), 0, owner.ConcurrentEnemyLimit);
+        }
+        Assert.InRange(owner.Spawned, owner.ConcurrentEnemyLimit, owner.SpawnQuota);
         Game.ClearPhase(owner);
         Assert.Equal(GauntletPhase.Boss, owner.Flow.Phase);
         Game.ClearPhase(owner);
         Assert.Equal(GauntletPhase.AwaitingExit, owner.Flow.Phase);
         Assert.Contains(UnityEngine.Object.FindObjectsOfType<GauntletShopTag>(), tag => tag.Slot == 24);
+        Game.End();
+    }
+}
+
+[Collection("game")]
+public class EndingTests
+{
+    [Fact]
+    public void RoundTenEndsInVictoryAndALostRunEndsTheFlow()
+    {
+        var owner = Game.Arena();
+        Game.Player().healthComponent.godMode = true;
+        for (int round = 1; round < 10; round++)
+        {
+            Game.ClearPhase(owner);
+            Game.ClearPhase(owner);
+            Play.Use(0, Play.Slot(24));
+            Game.Step(4f);
+            Assert.Equal((round + 1, GauntletPhase.Horde), (owner.Flow.Round, owner.Flow.Phase));
+        }
+        Game.ClearPhase(owner);
+        Game.ClearPhase(owner);
+        Game.Step(5f);
+        Assert.Equal(GauntletPhase.Won, owner.Flow.Phase);
+        Assert.True(owner.Run.isGameOverServer);
+
+        owner = Game.Arena();
+        Game.Player().healthComponent.Suicide();
+        Game.Step(1f);
+        Assert.Equal(GauntletPhase.Lost, owner.Flow.Phase);
         Game.End();
     }
 }
