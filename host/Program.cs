@@ -71,7 +71,13 @@ void Run(int player, string command)
             break;
         case "step": Step(float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)); break;
         case "ui": foreach (var text in UIQuery.VisibleTexts()) Console.WriteLine("  | " + text.Replace("\n", " / ")); break;
-        case "click": Console.WriteLine(UIQuery.Click(rest) ? "clicked " + rest : "no visible button " + rest); Step(0.05f); break;
+        case "click":
+            // "click <text> #n" picks the n-th visible button whose label holds the text, for rows with equal labels.
+            int mark = rest.LastIndexOf(" #", StringComparison.Ordinal);
+            var button = mark < 0 ? UIQuery.FindButton(rest) : UIQuery.VisibleButtons().Where(b => UIQuery.LabelOf(b).Contains(rest[..mark], StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(int.Parse(rest[(mark + 2)..]) - 1);
+            Console.WriteLine(!button ? "no visible button " + rest : button.Press() ? "clicked " + UIQuery.LabelOf(button) : "not clickable now: " + rest);
+            Step(0.05f);
+            break;
         case "type": Console.WriteLine(UIQuery.Type(null, rest) ? "typed" : "no input field"); Step(0.05f); break;
         case "key": Input.Press(Enum.Parse<KeyCode>(rest, true)); Step(0.05f); break;
         case "kill":
