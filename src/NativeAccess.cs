@@ -32,7 +32,8 @@ namespace BazaarGauntlet
         internal static T Get<T>(object target, string member)
         {
             if (target == null) return default;
-            var value = Member(target.GetType(), member, false) is FieldInfo field ? field.GetValue(target) : ((PropertyInfo)Member(target.GetType(), member, false)).GetValue(target);
+            var info = Member(target.GetType(), member, false);
+            var value = info is FieldInfo field ? field.GetValue(target) : ((PropertyInfo)info).GetValue(target);
             return value == null ? default : (T)value;
         }
 
