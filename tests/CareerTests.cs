@@ -42,9 +42,7 @@ public class CareerTests : IDisposable
     static GauntletController Ready()
     {
         Assert.True(UIQuery.Click("READY"));
-        var owner = GauntletController.Current;
-        for (int i = 0; i < 300 && owner.Fortress.WaitingForStart; i++) Game.Step(0.1f);
-        return owner;
+        return Game.AwaitStart(GauntletController.Current);
     }
     static bool Shows(string text) => UIQuery.VisibleTexts().Any(t => t.Contains(text));
     static bool ShowsExactly(string text) => UIQuery.VisibleTexts().Contains(text);

@@ -36,12 +36,21 @@ public sealed class Game
 
     internal static GameObject ModePrefab => GameModeCatalog.GetGameModePrefabComponent(GameModeCatalog.FindGameModeIndex(GauntletMode.PrefabName)).gameObject;
 
-    /// <summary>Starts a run of the mode and waits out the arrival gate.</summary>
-    internal static GauntletController Arena(int players = 1)
+    /// <summary>
+    /// Starts a run of the mode, hands the host the careers that the players' games send, and
+    /// waits out the arrival gate.
+    /// </summary>
+    internal static GauntletController Arena(int players = 1, params GauntletCareer[] careers)
     {
         End();
         StubGame.StartRun(ModePrefab, players);
         var owner = GauntletController.Current;
+        for (int i = 0; i < careers.Length; i++) if (careers[i] != null) Assert.True(owner.Meta.Capture(NetworkUser.readOnlyInstancesList[i], careers[i]));
+        return AwaitStart(owner);
+    }
+
+    internal static GauntletController AwaitStart(GauntletController owner)
+    {
         for (int i = 0; i < 300 && owner.Fortress.WaitingForStart; i++) Step(0.1f);
         return owner;
     }

@@ -11,17 +11,6 @@ namespace BazaarGauntlet.Tests;
 /// <summary>Plays the players' part at the merchant: slots, stock, interaction as the host does it.</summary>
 static class Play
 {
-    internal static GauntletController ToShop(int players, params GauntletCareer[] careers)
-    {
-        Game.End();
-        StubGame.StartRun(Game.ModePrefab, players);
-        var owner = GauntletController.Current;
-        // The careers the players' games send; the host takes each as it arrives.
-        for (int i = 0; i < careers.Length; i++) if (careers[i] != null) Assert.True(owner.Meta.Capture(NetworkUser.readOnlyInstancesList[i], careers[i]));
-        for (int i = 0; i < 300 && owner.Fortress.WaitingForStart; i++) Game.Step(0.1f);
-        return owner;
-    }
-
     internal static GameObject Slot(int slot) => Object.FindObjectsOfType<GauntletShopTag>().First(t => t.Slot == slot).gameObject;
     internal static PickupIndex Pickup(ItemDef item) => PickupCatalog.FindPickupIndex(item.itemIndex);
     internal static int Count(int player, ItemDef item) => Game.Player(player).inventory.GetItemCountPermanent(item);
@@ -49,7 +38,7 @@ public class MerchantTests
 {
     static GauntletController Shop(int players, params GauntletCareer[] careers)
     {
-        var owner = Play.ToShop(players, careers);
+        var owner = Game.Arena(players, careers);
         Game.ClearPhase(owner);
         Game.ClearPhase(owner);
         Assert.Equal(GauntletPhase.AwaitingExit, owner.Flow.Phase);
@@ -185,7 +174,7 @@ public class MerchantTests
         try
         {
             var career = new GauntletCareer { Earned = 1000, Armory = 6, Items = new[] { "Hoof", "Crowbar", "Feather", "Bear", "Tooth" }, Equipment = "Fruit" };
-            Play.ToShop(2, new GauntletCareer(), career);
+            Game.Arena(2, new GauntletCareer(), career);
             var second = Game.Player(1).inventory;
             Assert.Equal(5, GauntletStartingItems.Count(second));
             Assert.All(career.Items, name => Assert.Equal(1, second.GetItemCountPermanent(ItemCatalog.FindItemIndex(name))));
@@ -209,7 +198,7 @@ public class LootTests
         GauntletConfig.DropMultiplier.Value = 12f;
         try
         {
-            var owner = Play.ToShop(2);
+            var owner = Game.Arena(2);
             Game.Step(3f);
             var masters = new[] { Game.Player(0).master.netId, Game.Player(1).master.netId };
             for (int i = 0; i < 40 && !Free().Select(owner.Loot.OwnerOf).Distinct().Count().Equals(2); i++)
@@ -243,7 +232,7 @@ public class LootTests
     [Fact]
     public void ADownedOwnersDropWaitsForThemAndReachesThemOnceTheyAreBack()
     {
-        var owner = Play.ToShop(2);
+        var owner = Game.Arena(2);
         var crown = RoR2Content.Items.GoldOnHit; // in no drop table
         int had0 = Play.Count(0, crown), had1 = Play.Count(1, crown);
         owner.Loot.Drop(new UniquePickup(Play.Pickup(crown)), owner.Fortress.Center + new Vector3(20f, 1f, 20f), Game.Player(1).master);
