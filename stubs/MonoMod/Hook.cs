@@ -55,3 +55,18 @@ namespace MonoMod.RuntimeDetour
         }
     }
 }
+
+namespace On
+{
+    // The chain of an On.* hook event, as MonoMod's generated hooks run it: each subscribed hook wraps the chain so
+    // far, so the last subscribed is outermost and the stand-in's native method innermost.
+    internal static class HookChain
+    {
+        internal static T Compose<T, H>(T native, H hooks, Func<H, T, T> wrap) where H : Delegate
+        {
+            var chain = native;
+            if (hooks != null) foreach (H hook in hooks.GetInvocationList()) chain = wrap(hook, chain);
+            return chain;
+        }
+    }
+}

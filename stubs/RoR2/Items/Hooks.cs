@@ -9,45 +9,35 @@ namespace On.RoR2
         public static event hook_OnInteractionBegin OnInteractionBegin;
         internal static void Call_OnInteractionBegin(orig_OnInteractionBegin native, global::RoR2.PurchaseInteraction self, global::RoR2.Interactor activator)
         {
-            orig_OnInteractionBegin chain = native;
-            if (OnInteractionBegin != null) foreach (hook_OnInteractionBegin h in OnInteractionBegin.GetInvocationList()) { var inner = chain; chain = (a0, a1) => h(inner, a0, a1); }
-            chain(self, activator);
+            HookChain.Compose(native, OnInteractionBegin, (h, inner) => (a0, a1) => h(inner, a0, a1))(self, activator);
         }
         public delegate global::RoR2.Interactability orig_GetInteractability(global::RoR2.PurchaseInteraction self, global::RoR2.Interactor activator);
         public delegate global::RoR2.Interactability hook_GetInteractability(orig_GetInteractability orig, global::RoR2.PurchaseInteraction self, global::RoR2.Interactor activator);
         public static event hook_GetInteractability GetInteractability;
         internal static global::RoR2.Interactability Call_GetInteractability(orig_GetInteractability native, global::RoR2.PurchaseInteraction self, global::RoR2.Interactor activator)
         {
-            orig_GetInteractability chain = native;
-            if (GetInteractability != null) foreach (hook_GetInteractability h in GetInteractability.GetInvocationList()) { var inner = chain; chain = (a0, a1) => h(inner, a0, a1); }
-            return chain(self, activator);
+            return HookChain.Compose(native, GetInteractability, (h, inner) => (a0, a1) => h(inner, a0, a1))(self, activator);
         }
         public delegate bool orig_CanBeAffordedByInteractor(global::RoR2.PurchaseInteraction self, global::RoR2.Interactor activator);
         public delegate bool hook_CanBeAffordedByInteractor(orig_CanBeAffordedByInteractor orig, global::RoR2.PurchaseInteraction self, global::RoR2.Interactor activator);
         public static event hook_CanBeAffordedByInteractor CanBeAffordedByInteractor;
         internal static bool Call_CanBeAffordedByInteractor(orig_CanBeAffordedByInteractor native, global::RoR2.PurchaseInteraction self, global::RoR2.Interactor activator)
         {
-            orig_CanBeAffordedByInteractor chain = native;
-            if (CanBeAffordedByInteractor != null) foreach (hook_CanBeAffordedByInteractor h in CanBeAffordedByInteractor.GetInvocationList()) { var inner = chain; chain = (a0, a1) => h(inner, a0, a1); }
-            return chain(self, activator);
+            return HookChain.Compose(native, CanBeAffordedByInteractor, (h, inner) => (a0, a1) => h(inner, a0, a1))(self, activator);
         }
         public delegate string orig_GetContextString(global::RoR2.PurchaseInteraction self, global::RoR2.Interactor activator);
         public delegate string hook_GetContextString(orig_GetContextString orig, global::RoR2.PurchaseInteraction self, global::RoR2.Interactor activator);
         public static event hook_GetContextString GetContextString;
         internal static string Call_GetContextString(orig_GetContextString native, global::RoR2.PurchaseInteraction self, global::RoR2.Interactor activator)
         {
-            orig_GetContextString chain = native;
-            if (GetContextString != null) foreach (hook_GetContextString h in GetContextString.GetInvocationList()) { var inner = chain; chain = (a0, a1) => h(inner, a0, a1); }
-            return chain(self, activator);
+            return HookChain.Compose(native, GetContextString, (h, inner) => (a0, a1) => h(inner, a0, a1))(self, activator);
         }
         public delegate void orig_UpdateHologramContent(global::RoR2.PurchaseInteraction self, global::UnityEngine.GameObject hologram, global::UnityEngine.Transform viewer);
         public delegate void hook_UpdateHologramContent(orig_UpdateHologramContent orig, global::RoR2.PurchaseInteraction self, global::UnityEngine.GameObject hologram, global::UnityEngine.Transform viewer);
         public static event hook_UpdateHologramContent UpdateHologramContent;
         internal static void Call_UpdateHologramContent(orig_UpdateHologramContent native, global::RoR2.PurchaseInteraction self, global::UnityEngine.GameObject hologram, global::UnityEngine.Transform viewer)
         {
-            orig_UpdateHologramContent chain = native;
-            if (UpdateHologramContent != null) foreach (hook_UpdateHologramContent h in UpdateHologramContent.GetInvocationList()) { var inner = chain; chain = (a0, a1, a2) => h(inner, a0, a1, a2); }
-            chain(self, hologram, viewer);
+            HookChain.Compose(native, UpdateHologramContent, (h, inner) => (a0, a1, a2) => h(inner, a0, a1, a2))(self, hologram, viewer);
         }
     }
     public static partial class ShopTerminalBehavior
@@ -57,9 +47,7 @@ namespace On.RoR2
         public static event hook_SetHasBeenPurchased SetHasBeenPurchased;
         internal static void Call_SetHasBeenPurchased(orig_SetHasBeenPurchased native, global::RoR2.ShopTerminalBehavior self, bool newHasBeenPurchased)
         {
-            orig_SetHasBeenPurchased chain = native;
-            if (SetHasBeenPurchased != null) foreach (hook_SetHasBeenPurchased h in SetHasBeenPurchased.GetInvocationList()) { var inner = chain; chain = (a0, a1) => h(inner, a0, a1); }
-            chain(self, newHasBeenPurchased);
+            HookChain.Compose(native, SetHasBeenPurchased, (h, inner) => (a0, a1) => h(inner, a0, a1))(self, newHasBeenPurchased);
         }
     }
     public static partial class PickupPickerController
@@ -69,27 +57,21 @@ namespace On.RoR2
         public static event hook_OnInteractionBegin OnInteractionBegin;
         internal static void Call_OnInteractionBegin(orig_OnInteractionBegin native, global::RoR2.PickupPickerController self, global::RoR2.Interactor activator)
         {
-            orig_OnInteractionBegin chain = native;
-            if (OnInteractionBegin != null) foreach (hook_OnInteractionBegin h in OnInteractionBegin.GetInvocationList()) { var inner = chain; chain = (a0, a1) => h(inner, a0, a1); }
-            chain(self, activator);
+            HookChain.Compose(native, OnInteractionBegin, (h, inner) => (a0, a1) => h(inner, a0, a1))(self, activator);
         }
         public delegate global::RoR2.Interactability orig_GetInteractability(global::RoR2.PickupPickerController self, global::RoR2.Interactor activator);
         public delegate global::RoR2.Interactability hook_GetInteractability(orig_GetInteractability orig, global::RoR2.PickupPickerController self, global::RoR2.Interactor activator);
         public static event hook_GetInteractability GetInteractability;
         internal static global::RoR2.Interactability Call_GetInteractability(orig_GetInteractability native, global::RoR2.PickupPickerController self, global::RoR2.Interactor activator)
         {
-            orig_GetInteractability chain = native;
-            if (GetInteractability != null) foreach (hook_GetInteractability h in GetInteractability.GetInvocationList()) { var inner = chain; chain = (a0, a1) => h(inner, a0, a1); }
-            return chain(self, activator);
+            return HookChain.Compose(native, GetInteractability, (h, inner) => (a0, a1) => h(inner, a0, a1))(self, activator);
         }
         public delegate void orig_HandlePickupSelected(global::RoR2.PickupPickerController self, int choiceIndex);
         public delegate void hook_HandlePickupSelected(orig_HandlePickupSelected orig, global::RoR2.PickupPickerController self, int choiceIndex);
         public static event hook_HandlePickupSelected HandlePickupSelected;
         internal static void Call_HandlePickupSelected(orig_HandlePickupSelected native, global::RoR2.PickupPickerController self, int choiceIndex)
         {
-            orig_HandlePickupSelected chain = native;
-            if (HandlePickupSelected != null) foreach (hook_HandlePickupSelected h in HandlePickupSelected.GetInvocationList()) { var inner = chain; chain = (a0, a1) => h(inner, a0, a1); }
-            chain(self, choiceIndex);
+            HookChain.Compose(native, HandlePickupSelected, (h, inner) => (a0, a1) => h(inner, a0, a1))(self, choiceIndex);
         }
     }
     public static partial class GenericPickupController
@@ -99,18 +81,14 @@ namespace On.RoR2
         public static event hook_AttemptGrant AttemptGrant;
         internal static void Call_AttemptGrant(orig_AttemptGrant native, global::RoR2.GenericPickupController self, global::RoR2.CharacterBody body)
         {
-            orig_AttemptGrant chain = native;
-            if (AttemptGrant != null) foreach (hook_AttemptGrant h in AttemptGrant.GetInvocationList()) { var inner = chain; chain = (a0, a1) => h(inner, a0, a1); }
-            chain(self, body);
+            HookChain.Compose(native, AttemptGrant, (h, inner) => (a0, a1) => h(inner, a0, a1))(self, body);
         }
         public delegate global::RoR2.Interactability orig_GetInteractability(global::RoR2.GenericPickupController self, global::RoR2.Interactor activator);
         public delegate global::RoR2.Interactability hook_GetInteractability(orig_GetInteractability orig, global::RoR2.GenericPickupController self, global::RoR2.Interactor activator);
         public static event hook_GetInteractability GetInteractability;
         internal static global::RoR2.Interactability Call_GetInteractability(orig_GetInteractability native, global::RoR2.GenericPickupController self, global::RoR2.Interactor activator)
         {
-            orig_GetInteractability chain = native;
-            if (GetInteractability != null) foreach (hook_GetInteractability h in GetInteractability.GetInvocationList()) { var inner = chain; chain = (a0, a1) => h(inner, a0, a1); }
-            return chain(self, activator);
+            return HookChain.Compose(native, GetInteractability, (h, inner) => (a0, a1) => h(inner, a0, a1))(self, activator);
         }
     }
     public static partial class PickupDropletController
@@ -120,18 +98,14 @@ namespace On.RoR2
         public static event hook_CreatePickupDroplet_CreatePickupInfo_Vector3_Vector3 CreatePickupDroplet_CreatePickupInfo_Vector3_Vector3;
         internal static void Call_CreatePickupDroplet_CreatePickupInfo_Vector3_Vector3(orig_CreatePickupDroplet_CreatePickupInfo_Vector3_Vector3 native, global::RoR2.GenericPickupController.CreatePickupInfo pickupInfo, global::UnityEngine.Vector3 position, global::UnityEngine.Vector3 velocity)
         {
-            orig_CreatePickupDroplet_CreatePickupInfo_Vector3_Vector3 chain = native;
-            if (CreatePickupDroplet_CreatePickupInfo_Vector3_Vector3 != null) foreach (hook_CreatePickupDroplet_CreatePickupInfo_Vector3_Vector3 h in CreatePickupDroplet_CreatePickupInfo_Vector3_Vector3.GetInvocationList()) { var inner = chain; chain = (a0, a1, a2) => h(inner, a0, a1, a2); }
-            chain(pickupInfo, position, velocity);
+            HookChain.Compose(native, CreatePickupDroplet_CreatePickupInfo_Vector3_Vector3, (h, inner) => (a0, a1, a2) => h(inner, a0, a1, a2))(pickupInfo, position, velocity);
         }
         public delegate void orig_CreatePickup(global::RoR2.PickupDropletController self);
         public delegate void hook_CreatePickup(orig_CreatePickup orig, global::RoR2.PickupDropletController self);
         public static event hook_CreatePickup CreatePickup;
         internal static void Call_CreatePickup(orig_CreatePickup native, global::RoR2.PickupDropletController self)
         {
-            orig_CreatePickup chain = native;
-            if (CreatePickup != null) foreach (hook_CreatePickup h in CreatePickup.GetInvocationList()) { var inner = chain; chain = (a0) => h(inner, a0); }
-            chain(self);
+            HookChain.Compose(native, CreatePickup, (h, inner) => (a0) => h(inner, a0))(self);
         }
     }
 }
@@ -144,9 +118,7 @@ namespace On.RoR2.Artifacts
         public static event hook_OnServerCharacterDeath OnServerCharacterDeath;
         internal static void Call_OnServerCharacterDeath(orig_OnServerCharacterDeath native, global::RoR2.DamageReport damageReport)
         {
-            orig_OnServerCharacterDeath chain = native;
-            if (OnServerCharacterDeath != null) foreach (hook_OnServerCharacterDeath h in OnServerCharacterDeath.GetInvocationList()) { var inner = chain; chain = (a0) => h(inner, a0); }
-            chain(damageReport);
+            HookChain.Compose(native, OnServerCharacterDeath, (h, inner) => (a0) => h(inner, a0))(damageReport);
         }
     }
 }
