@@ -24,6 +24,7 @@ foreach (var dependency in new[] { "___riskofthunder.RoR2BepInExPack", "com.bepi
     Chainloader.Add(dependency, dependency, "1.49.0");
 if (options) Chainloader.Add("com.rune580.riskofoptions", "RiskOfOptions", "2.8.0");
 Chat.onMessage += line => Console.WriteLine("[chat] " + UIQuery.Plain(line));
+RoR2.Run.onServerGameOver += (_, ending) => Console.WriteLine($"game over: {ending.cachedName} ({(ending.isWin ? "win" : "loss")})");
 StubGame.Boot();
 var loader = new GameObject("BepInEx_Manager");
 Object.DontDestroyOnLoad(loader);
@@ -75,7 +76,8 @@ void Run(int player, string command)
             // "click <text> #n" picks the n-th visible button whose label holds the text, for rows with equal labels.
             int mark = rest.LastIndexOf(" #", StringComparison.Ordinal);
             var button = mark < 0 ? UIQuery.FindButton(rest) : UIQuery.VisibleButtons().Where(b => UIQuery.LabelOf(b).Contains(rest[..mark], StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(int.Parse(rest[(mark + 2)..]) - 1);
-            Console.WriteLine(!button ? "no visible button " + rest : button.Press() ? "clicked " + UIQuery.LabelOf(button) : "not clickable now: " + rest);
+            var label = button ? UIQuery.LabelOf(button).Replace("\n", " / ") : null; // the press may rebuild the screen and take the button with it
+            Console.WriteLine(!button ? "no visible button " + rest : button.Press() ? "clicked " + label : "not clickable now: " + rest);
             Step(0.05f);
             break;
         case "type": Console.WriteLine(UIQuery.Type(null, rest) ? "typed" : "no input field"); Step(0.05f); break;
