@@ -58,6 +58,8 @@ public class RoundTests
         Assert.InRange(owner.Spawned, owner.ConcurrentEnemyLimit, owner.SpawnQuota);
         Game.ClearPhase(owner);
         Assert.Equal(GauntletPhase.Boss, owner.Flow.Phase);
+        Game.Step(2f);
+        Assert.Contains(owner.BossMaster.GetComponent<RoR2.CharacterAI.BaseAI>().currentEnemy.characterBody, new[] { Game.Player(0), Game.Player(1) });
         Game.ClearPhase(owner);
         Assert.Equal(GauntletPhase.AwaitingExit, owner.Flow.Phase);
         Assert.Contains(UnityEngine.Object.FindObjectsOfType<GauntletShopTag>(), tag => tag.Slot == 24);
