@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 
 namespace BazaarGauntlet.Tests;
 
-/// <summary>Job 7 (Arena Career), job 8 (Ascension) and the "Career gaps" issue, played from the lobby's career menu.</summary>
+/// <summary>The Arena Career and its Ascensions, played from the lobby's career menu.</summary>
 [Collection("game")]
 public class CareerTests : IDisposable
 {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BazaarGauntlet.Tests;
 
-/// <summary>The War Council (job 6) played through the council card, and the company rules it rests on.</summary>
+/// <summary>The War Council played through the council card, and the company rules it rests on.</summary>
 [Collection("game")]
 public class CompanyTests
 {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BazaarGauntlet.Tests;
 
-/// <summary>The arena's own rules over the native run (job 11).</summary>
+/// <summary>The arena's own rules over the native run.</summary>
 [Collection("game")]
 public class RunRulesTests
 {
@@ -81,7 +81,7 @@ public class RunRulesTests
     }
 }
 
-/// <summary>Issue "Missing class NativeAccess": the reflective reach into the native run.</summary>
+/// <summary>NativeAccess: the reflective reach into the native run.</summary>
 [Collection("game")]
 public class NativeAccessTests
 {

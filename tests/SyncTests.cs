@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BazaarGauntlet.Tests;
 
-/// <summary>What players see (job 9) and what a client learns from the host (job 10).</summary>
+/// <summary>What players see and what a client learns from the host.</summary>
 [Collection("game")]
 public class SyncTests
 {
