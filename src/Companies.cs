@@ -100,7 +100,7 @@ namespace BazaarGauntlet
                 EnemyLevel = owner.Run.ambientLevelFloor, Round = owner.Flow.Round, Cycle = owner.Flow.Cycle,
                 Phase = (byte)owner.Flow.Phase, MinimumScaling = owner.MinimumScaling, Spawned = owner.Spawned,
                 Defeated = owner.Defeated, Quota = owner.SpawnQuota,
-                Theme = owner.ThemeName is { Length: > 256 } too_long ? too_long[..256] : owner.ThemeName, Fortress = JsonUtility.ToJson(owner.Fortress.State), AllowLoop = owner.AllowLoop
+                Theme = owner.ThemeName is { Length: > GauntletNetworkPolicy.MaxTheme } longTheme ? longTheme[..GauntletNetworkPolicy.MaxTheme] : owner.ThemeName, Fortress = JsonUtility.ToJson(owner.Fortress.State), AllowLoop = owner.AllowLoop
             });
         }
     }
@@ -117,9 +117,9 @@ namespace BazaarGauntlet
         /// and Defeated 9 pass, while Defeated 13 with Spawned 12, or a radius of 25, rejects the
         /// whole snapshot.
         /// </summary>
-        internal bool Plausible() => EnemyLevel >= 1 && Round is >= 1 and <= 10 && Cycle >= 1 && Phase <= 9 &&
+        internal bool Plausible() => EnemyLevel >= 1 && Round is >= 1 and <= GauntletPlan.RoundsPerCycle && Cycle >= 1 && Phase <= 9 &&
             !float.IsNaN(MinimumScaling) && MinimumScaling is >= 0f and <= 10f && !float.IsNaN(ArenaRadius) && ArenaRadius is >= 30f and <= 160f &&
-            Spawned >= 0 && Spawned <= Quota && Quota is >= 0 and <= 500 && Defeated is >= 0 && Defeated <= Spawned && Theme is not null && Theme.Length <= 256;
+            Spawned >= 0 && Spawned <= Quota && Quota is >= 0 and <= 500 && Defeated is >= 0 && Defeated <= Spawned && Theme is not null && Theme.Length <= GauntletNetworkPolicy.MaxTheme;
 
         public override void Serialize(NetworkWriter writer)
         {

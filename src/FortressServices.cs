@@ -126,7 +126,7 @@ internal static class FortressServices
         terminal.selfGeneratePickup = false; terminal.SetPickup(pickup, false);
         purchase.NetworkcostType = CostTypeIndex.Money; purchase.Networkcost = fortress.Price(tier == 2 ? 400 : tier == 1 ? 50 : tier == 0 ? 25 : 150);
         purchase.SetAvailable(true);
-        var service = gameObject.AddComponent<FortressServiceTag>(); service.Fortress = fortress; service.Module = module; service.Market = true; service.Tier = tier; service.Stock = tier == 1 ? 2 : tier == 0 ? 3 : 1;
+        var tag = gameObject.AddComponent<FortressServiceTag>(); tag.Fortress = fortress; tag.Module = module; tag.Market = true; tag.Tier = tier; tag.Stock = tier == 1 ? 2 : tier == 0 ? 3 : 1;
         NetworkServer.Spawn(gameObject);
         session.Services.Add(new() { Key = key, Module = module, Object = gameObject });
     }

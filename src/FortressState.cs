@@ -13,14 +13,14 @@ namespace BazaarGauntlet
         public string Map;
         public float X, Y, Z, Yaw;
         public int Restock, Rerolls, Endowments;
-        public int[] Ranks = new int[26];
-        public FortressModuleState[] Modules = new FortressModuleState[16];
+        public int[] Ranks = new int[(int)FortressUpgrade.Count];
+        public FortressModuleState[] Modules = new FortressModuleState[FortressTree.ModuleCount];
         public uint[] ShopPlayers = Array.Empty<uint>();
         public int[] ShopBought = Array.Empty<int>();
         public FortressState()
         {
             for (var module = 0; module < Modules.Length; module++) Modules[module] = new FortressModuleState();
-            Ranks[3] = 1;
+            Ranks[(int)FortressUpgrade.Ballista] = 1;
             for (var foundation = 0;
                 foundation <= 5; foundation++)
                 Modules[foundation].Built = true;

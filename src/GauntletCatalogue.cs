@@ -44,7 +44,7 @@ internal static class GauntletCatalogue
         var packs = new Dictionary<GameObject, string>();
         foreach (var pack in ContentManager.allLoadedContentPacks) foreach (var prefab in pack.bodyPrefabs) if (prefab) packs[prefab] = pack.identifier;
         var cards = new HashSet<CharacterSpawnCard>(nativeCards);
-        foreach (var deck in Resources.FindObjectsOfTypeAll<DirectorCardCategorySelection>()) if (deck && GauntletCatalogueRules.ExternalSource(deck.name) && deck.categories != null) foreach (var category in deck.categories) foreach (var director in category.cards ?? Array.Empty<DirectorCard>()) if (director?.GetSpawnCard() is CharacterSpawnCard card && card && GauntletCatalogueRules.ExternalSource(card.name)) cards.Add(card);
+        foreach (var deck in Resources.FindObjectsOfTypeAll<DirectorCardCategorySelection>()) if (deck && GauntletCatalogueRules.ExternalSource(deck.name) && deck.categories != null) foreach (var category in deck.categories) foreach (var directorCard in category.cards ?? Array.Empty<DirectorCard>()) if (directorCard?.GetSpawnCard() is CharacterSpawnCard card && card && GauntletCatalogueRules.ExternalSource(card.name)) cards.Add(card);
         var excluded = new SortedSet<string>(StringComparer.Ordinal);
         foreach (var card in cards)
         {

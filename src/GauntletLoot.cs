@@ -115,8 +115,8 @@ namespace BazaarGauntlet
             {
                 // Base 5% is adjusted by the game, then multiplied; an adjusted 5 with multiplier
                 // 2 gives a 10% roll. The chance is capped at 100, and NaN or zero means no drop.
-                var elite = Util.GetExpAdjustedDropChancePercent(5f, report.victim.gameObject) * owner.DropMultiplier;
-                if (float.IsNaN(elite) || elite <= 0 || !Util.CheckRoll(Mathf.Min(100, elite))) return;
+                var dropChance = Util.GetExpAdjustedDropChancePercent(5f, report.victim.gameObject) * owner.DropMultiplier;
+                if (float.IsNaN(dropChance) || dropChance <= 0 || !Util.CheckRoll(Mathf.Min(100, dropChance))) return;
             }
             else if (drops == null || !drops.Roll(report.victimBody.isElite, owner.Run.treasureRng.nextNormalizedFloat)) return;
             if (!normalChest) EnsureTables(owner.Run);
@@ -137,8 +137,8 @@ namespace BazaarGauntlet
                 // Each player separately has a 24% chance to draw from the boss's own table when
                 // one was recorded. A roll of .2 uses it, and .3 keeps the tier table. Every
                 // player consumes RNG draws, so player order changes results.
-                var table2 = owner.LastBossDropTable && owner.Run.treasureRng.nextNormalizedFloat < .24f ? owner.LastBossDropTable : table;
-                var pickup = table2.GeneratePickup(owner.Run.treasureRng);
+                var drawTable = owner.LastBossDropTable && owner.Run.treasureRng.nextNormalizedFloat < .24f ? owner.LastBossDropTable : table;
+                var pickup = drawTable.GeneratePickup(owner.Run.treasureRng);
                 if (pickup.isValid) owner.Loot.Drop(pickup, position, player.master);
             }
             // Cleared so the next boss does not inherit this table.

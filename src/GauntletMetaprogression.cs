@@ -55,13 +55,13 @@ internal sealed class GauntletMetaprogression : MonoBehaviour {
  /// needs the killing blow from the player's own master, not from anything mapped to that player.
  /// Myriad is tried again on every kill after the 400th, but Earn drops the repeats.
  /// </summary>
- private static void Defeated(GauntletController arena, CharacterMaster victim, DamageReport report, bool boss){ if(!NetworkServer.active||!arena||!arena.Meta) return; var attacker=GauntletCompanies.PlayerOf(report?.attackerMaster); var p=arena.Meta.For(attacker); if(p==null) return; if(++p.Kills>=400) arena.Meta.Earn(attacker,p,"myriad"); if(boss&&report.attackerMaster==attacker) arena.Meta.Earn(attacker,p,"giantslayer"); }
+ private static void Defeated(GauntletController arena, CharacterMaster victim, DamageReport report, bool boss){ if(!NetworkServer.active||!arena||!arena.Meta) return; var attacker=GauntletCompanies.PlayerOf(report?.attackerMaster); var p=arena.Meta.For(attacker); if(p==null) return; if(++p.Kills>=GauntletMetaPolicy.MyriadKills) arena.Meta.Earn(attacker,p,"myriad"); if(boss&&report.attackerMaster==attacker) arena.Meta.Earn(attacker,p,"giantslayer"); }
  /// <summary>
  /// Any death of a player's master marks Fell for the round. Masters that belong to no participant
  /// give null and are ignored.
  /// </summary>
  private static void Died(DamageReport report){ var arena=GauntletController.Current; if(NetworkServer.active&&arena&&arena.Meta&&report!=null) { var p=arena.Meta.For(report.victimMaster); if(p!=null)p.Fell=true; } }
- internal void Bought(CharacterMaster master){ var p=For(master); if(p==null)return; if(++p.Purchases>=25)Earn(master,p,"agora"); }
+ internal void Bought(CharacterMaster master){ var p=For(master); if(p==null)return; if(++p.Purchases>=GauntletMetaPolicy.AgoraPurchases)Earn(master,p,"agora"); }
  /// <summary>
  /// Labors.Add both records the feat and rejects repeats. First throws if the id is not in
  /// GauntletMetaPolicy.Labors. The announcement is skipped when the saved career already has the
@@ -106,7 +106,7 @@ internal sealed class GauntletMetaprogression : MonoBehaviour {
  /// incremented here, so ironwill counts clean rounds in total, not in a row. Fell is cleared after
  /// every round so each round is judged alone.
  /// </summary>
- internal void RoundCleared(){ if(!NetworkServer.active||(completedRound==owner.Flow.Round&&completedCycle==owner.Flow.Cycle))return; completedRound=owner.Flow.Round; completedCycle=owner.Flow.Cycle; foreach(var user in NetworkUser.readOnlyInstancesList){ var p=For(user); if(p==null||!user.isParticipating)continue; p.Glory=Math.Min(100000,p.Glory+GauntletMetaPolicy.RoundGlory(owner.Flow.Round,Ascension)); if(owner.Flow.Round==10)p.Clear=Ascension; var m=user.master; Earn(m,p,"initiate"); if(GauntletPlan.BossAt(owner.Flow.Round)==GauntletBossKind.Great)Earn(m,p,"halfway"); if(owner.Flow.Round==10){ Earn(m,p,"victor"); if(Ascension>=3)Earn(m,p,"favored"); } if(!p.Fell){ if(owner.Flow.Round>=5)Earn(m,p,"unbroken"); if(++p.CleanRounds>=8)Earn(m,p,"ironwill"); } p.Fell=false; if(m&&m.inventory&&GauntletStartingItems.Count(m.inventory)>=60)Earn(m,p,"spoils"); Send(user,p); } GauntletPortals.Announce($"+{GauntletMetaPolicy.RoundGlory(owner.Flow.Round,Ascension)} Glory banked for your arena career!"); }
+ internal void RoundCleared(){ if(!NetworkServer.active||(completedRound==owner.Flow.Round&&completedCycle==owner.Flow.Cycle))return; completedRound=owner.Flow.Round; completedCycle=owner.Flow.Cycle; foreach(var user in NetworkUser.readOnlyInstancesList){ var p=For(user); if(p==null||!user.isParticipating)continue; p.Glory=Math.Min(100000,p.Glory+GauntletMetaPolicy.RoundGlory(owner.Flow.Round,Ascension)); if(owner.Flow.Round==GauntletPlan.RoundsPerCycle)p.Clear=Ascension; var m=user.master; Earn(m,p,"initiate"); if(GauntletPlan.BossAt(owner.Flow.Round)==GauntletBossKind.Great)Earn(m,p,"halfway"); if(owner.Flow.Round==GauntletPlan.RoundsPerCycle){ Earn(m,p,"victor"); if(Ascension>=GauntletMetaPolicy.FavoredAscension)Earn(m,p,"favored"); } if(!p.Fell){ if(owner.Flow.Round>=GauntletMetaPolicy.UnbrokenRound)Earn(m,p,"unbroken"); if(++p.CleanRounds>=GauntletMetaPolicy.IronWillRounds)Earn(m,p,"ironwill"); } p.Fell=false; if(m&&m.inventory&&GauntletStartingItems.Count(m.inventory)>=GauntletMetaPolicy.SpoilsItems)Earn(m,p,"spoils"); Send(user,p); } GauntletPortals.Announce($"+{GauntletMetaPolicy.RoundGlory(owner.Flow.Round,Ascension)} Glory banked for your arena career!"); }
  /// <summary>
  /// Ready is called for every connected player on each tick, which also drives the overdue wait.
  /// The opening company is granted once per run, and only after the arena is ready. The status loop

@@ -48,15 +48,15 @@ internal static class GauntletRounds
         if (owner && NetworkServer.active)
         {
             owner.InitializeHost();
-            SceneDef seed = CastleScene(run);
+            SceneDef arenaScene = CastleScene(run);
             // A one-entry collection with weight 1 makes the run always start on the plains scene.
             SceneCollection collection = ScriptableObject.CreateInstance<SceneCollection>();
             collection.name = "BazaarGauntletFixedCastleMap";
-            NativeAccess.Set(collection, "_sceneEntries", new[] { new SceneCollection.SceneEntry { sceneDef = seed, weight = 1f } });
+            NativeAccess.Set(collection, "_sceneEntries", new[] { new SceneCollection.SceneEntry { sceneDef = arenaScene, weight = 1f } });
             run.startingSceneGroup = collection;
             owner.StartingSceneCollection = collection;
             GauntletPlugin.Log.LogInfo(
-                "Gladiator arena: " + seed.cachedName + ". Combat begins automatically after players arrive.");
+                "Gladiator arena: " + arenaScene.cachedName + ". Combat begins automatically after players arrive.");
         }
         // Host setup must happen before the native start, while currency and loot preparation need
         // the run it initializes.
@@ -187,9 +187,9 @@ internal static class GauntletRounds
             // round's boss plan, whether the boss is ordinary, and the ascension level.
             if (owner.Flow.HordeCleared())
             {
-                int escorts = GauntletMetaPolicy.Bosses(GauntletPlan.BossCount(owner.Flow.Round),
+                int champions = GauntletMetaPolicy.Bosses(GauntletPlan.BossCount(owner.Flow.Round),
                     owner.Flow.BossKind == GauntletBossKind.Ordinary, owner.Meta.Ascension);
-                GauntletPortals.Announce(escorts > 1 ? "Horde defeated. " + escorts + " champions enter the arena." :
+                GauntletPortals.Announce(champions > 1 ? "Horde defeated. " + champions + " champions enter the arena." :
                     "Horde defeated. The next champion enters the arena.");
             }
             return;

@@ -47,12 +47,12 @@ namespace BazaarGauntlet
                 CharacterBody body = master ? master.GetBody() : null;
                 Inventory inventory = master ? master.inventory : null;
                 if (!user || !owner.Meta.Ready(user)) continue;
-                var score = owner.Meta.For(user);
-                int slots = GauntletMetaPolicy.Slots(score.Career.Armory);
+                var participant = owner.Meta.For(user);
+                int slots = GauntletMetaPolicy.Slots(participant.Career.Armory);
                 if (!user || !body || !body.healthComponent || !body.healthComponent.alive || !inventory || inventory.inventoryDisabled) continue;
                 // Players whose item slots and equipment are both done are skipped without
                 // rebuilding any pools.
-                if (plan.Given(user.id) >= slots && score.EquipmentGiven) continue;
+                if (plan.Given(user.id) >= slots && participant.EquipmentGiven) continue;
                 List<PickupIndex> whites, greens;
                 PickupIndex[] choices;
                 try
@@ -60,9 +60,9 @@ namespace BazaarGauntlet
                     whites = Eligible(owner.Run.availableTier1DropList, inventory, ItemTier.Tier1);
                     greens = Eligible(owner.Run.availableTier2DropList, inventory, ItemTier.Tier2);
                     choices = owner.Meta.Loadout(user);
-                    // Each pass asks the plan for another item, up to the slot count; loadout
+                    // Each pass asks the plan for another item, up to the slot count; NextChoice
                     // supplies the candidate and only valid pickups are accepted.
-                    while (plan.Next(user.id, () => loadout(), value => value.isValid, out var item, slots))
+                    while (plan.Next(user.id, () => NextChoice(), value => value.isValid, out var item, slots))
                     {
                         var definition = PickupCatalog.GetPickupDef(item.pickupIndex);
                         long before = Count(inventory);
@@ -71,7 +71,7 @@ namespace BazaarGauntlet
                         plan.Confirm(user.id);
                         GenericPickupController.SendPickupMessage(master, item, 1);
                     }
-                    if (!score.EquipmentGiven)
+                    if (!participant.EquipmentGiven)
                     {
                         // The loadout holds item choices first and the equipment at index slots:
                         // with 3 slots, choices[0..2] are items and choices[3] is equipment, and a
@@ -82,9 +82,9 @@ namespace BazaarGauntlet
                         if (equipment != null && equipment.equipmentIndex != EquipmentIndex.None && inventory.currentEquipmentIndex == EquipmentIndex.None)
                         {
                             try { var location = inventory.activeEquipmentLocation; inventory.SetEquipmentIndex(equipment.equipmentIndex, ref location); }
-                            finally { if (inventory.currentEquipmentIndex == equipment.equipmentIndex) score.EquipmentGiven = true; }
+                            finally { if (inventory.currentEquipmentIndex == equipment.equipmentIndex) participant.EquipmentGiven = true; }
                         }
-                        score.EquipmentGiven = true;
+                        participant.EquipmentGiven = true;
                     }
                     // A complete pass clears the warning, so a later failure for this player is
                     // logged again.
@@ -95,7 +95,7 @@ namespace BazaarGauntlet
                     if (warned.Add(user.id)) GauntletPlugin.Log.LogWarning("Starter items will retry for a player: " + exception);
                 }
 
-                UniquePickup loadout()
+                UniquePickup NextChoice()
                 {
                     // The next choice is the one at the count already given, so each confirmed
                     // grant moves on to the following loadout entry.
@@ -108,7 +108,7 @@ namespace BazaarGauntlet
                 }
             }
             // Only once every participating user is ready does the plan check everyone's progress
-            // against their slot count; a null score counts as Armory 0.
+            // against their slot count; a null participant counts as Armory 0.
             if (NetworkUser.AllParticipatingNetworkUsersReady() && plan.Announce(NetworkUser.readOnlyInstancesList.Where(user => user && user.isParticipating).Select(user => user.id), id =>
             {
                 var u = NetworkUser.readOnlyInstancesList.FirstOrDefault(x => x && x.id.Equals(id));
