@@ -46,7 +46,7 @@ namespace BazaarGauntlet
             NetworkUser user = local?.currentNetworkUser; var career = GauntletMetaStore.For(local);
             if (!user || career == null || (!Selecting && !GauntletController.Current)) return;
             var current = GauntletController.Current;
-            var packet = new GauntletMetaPacket { User = user.netId, Scope = current ? current.Run.netId : PreGameController.instance.netId, Seed = current ? (ulong)current.RunKey : 0UL };
+            var packet = new GauntletMetaPacket { User = user.netId, Scope = current ? current.Run.netId : PreGameController.instance.netId, Seed = current ? current.RunKey : 0UL };
             var copy = JsonUtility.FromJson<GauntletCareer>(JsonUtility.ToJson(career));
             copy.Receipts = Array.Empty<string>();
             copy.Received = Array.Empty<int>();
@@ -75,8 +75,7 @@ namespace BazaarGauntlet
         static void Accept(NetworkUser user, GauntletMetaPacket packet)
         {
             if (!NetworkServer.active || !user || !user.isParticipating || packet.Json == null || packet.Json.Length > 4096) return;
-            var raw = JsonUtility.FromJson<GauntletCareer>(packet.Json);
-            var c = GauntletMetaPolicy.Normalize(raw);
+            var c = GauntletMetaPolicy.Normalize(JsonUtility.FromJson<GauntletCareer>(packet.Json));
             if (!GauntletMetaPolicy.Valid(c)) return;
             var active = GauntletController.Current;
             if (active)

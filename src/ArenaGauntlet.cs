@@ -59,7 +59,7 @@ namespace BazaarGauntlet
         internal static bool Allowed(int rank, int category) => rank >= 1 && category >= 0 && category <= 5 && (category <= 1 || category == 2 && rank >= 4 || category == 3 && rank >= 3 || category == 4 && rank >= 2 || category == 5 && rank >= 3);
         internal static int Capacity(int players, int configured, int barracks) => GauntletNetworkPolicy.CompanyCapacity(players, configured) + (barracks >= 2 ? 1 : 0);
         internal static int TotalGlory(int completed, int ascension) =>
-            (Math.Max(0, Math.Min(10, completed)) + (completed >= 5 ? 3 : 0) + (completed >= 10 ? 7 : 0)) * (4 + ascension) / 4;
+            (Math.Max(0, Math.Min(GauntletPlan.RoundsPerCycle, completed)) + (completed >= 5 ? 3 : 0) + (completed >= GauntletPlan.RoundsPerCycle ? 7 : 0)) * (4 + ascension) / 4;
         internal static int RoundGlory(int round, int ascension) => TotalGlory(round, ascension) - TotalGlory(round - 1, ascension);
         internal static int Bosses(int normal, bool ordinary, int ascension) => normal + (ordinary && ascension >= 4 ? 1 : 0);
         internal static int HealthStacks(int ascension, bool boss) => ascension <= 0 ? 0 : (boss ? new[] { 0, 3, 6, 10, 15, 22, 30 } : new[] { 0, 1, 2, 3, 4, 5, 6 })[Math.Min(6, ascension)];

@@ -52,7 +52,7 @@ namespace BazaarGauntlet
             // RemoteRound is still 0 gets the single-champion line. The count goes through the
             // meta policy with the current ascension, so the label follows whatever that policy
             // returns.
-            bool manyBosses = round is >= 1 and <= 10 && GauntletMetaPolicy.Bosses(GauntletPlan.BossCount(round), GauntletPlan.BossAt(round) == GauntletBossKind.Ordinary, owner.Meta.Ascension) > 1;
+            bool manyBosses = round is >= 1 and <= GauntletPlan.RoundsPerCycle && GauntletMetaPolicy.Bosses(GauntletPlan.BossCount(round), GauntletPlan.BossAt(round) == GauntletBossKind.Ordinary, owner.Meta.Ascension) > 1;
             // Final decision and victory share the victory line, and the wait before the bazaar
             // shows the shopping line. Any other phase outside battle shows Prepare.
             string token = phase switch

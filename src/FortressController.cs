@@ -30,7 +30,7 @@ namespace BazaarGauntlet
         internal bool Leaving;
         internal Vector3? PlannedAnchor;
         internal Vector3 Center => FortressBattlefield.Origin;
-        internal bool InCastle => SceneInfo.instance && SceneInfo.instance.sceneDef && SceneInfo.instance.sceneDef.cachedName == "golemplains";
+        internal bool InCastle => SceneInfo.instance && SceneInfo.instance.sceneDef && SceneInfo.instance.sceneDef.cachedName == FortressPlacement.SceneName;
         internal bool CanManage => !Leaving && !Owner.ShuttingDown && !Owner.Run.isGameOverServer &&
             InCastle && (WaitingForStart || Phase == GauntletPhase.AwaitingExit || Phase == GauntletPhase.FinalDecision);
         internal bool IsCombat => !WaitingForStart && !Leaving && InCastle && (Phase == GauntletPhase.Horde || Phase == GauntletPhase.Boss);

@@ -48,7 +48,7 @@ namespace BazaarGauntlet
 
         internal static int[] Damaged(FortressState state)
         {
-            return Enumerable.Range(0, 16).Where(state.NeedsRepair)
+            return Enumerable.Range(0, FortressTree.ModuleCount).Where(state.NeedsRepair)
                 .OrderBy(index => index == 0 ? 0 : state.Modules[index].Destroyed ? 1 : 2)
                 .ThenBy(index => state.Modules[index].Maximum > 0f ? state.Modules[index].Health / state.Modules[index].Maximum : 0f)
                 .ToArray();

@@ -17,7 +17,7 @@ namespace BazaarGauntlet
             try
             {
                 FortressState next = JsonUtility.FromJson<FortressState>(json);
-                if (next == null || next.Revision < fortress.State.Revision || next.Ranks == null || next.Ranks.Length != 26 || next.Modules == null || next.Modules.Length != 16 ||
+                if (next == null || next.Revision < fortress.State.Revision || next.Ranks == null || next.Ranks.Length != (int)FortressUpgrade.Count || next.Modules == null || next.Modules.Length != FortressTree.ModuleCount ||
                     next.ShopPlayers == null || next.ShopBought == null ||
                     next.ShopPlayers.Length > 64 || next.ShopPlayers.Length != next.ShopBought.Length ||
                     next.ShopBought.Any(mask => !GauntletShopPlan.ValidMask(mask)) ||

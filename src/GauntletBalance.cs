@@ -34,20 +34,20 @@ namespace BazaarGauntlet
             // From round five the size is interpolated from the small schedule's value at round
             // four toward 80 at round ten. Progress is not clamped, so later rounds go past 80,
             // and the result is capped at 500.
-            double small = (18 + 4 * (Bounded(4) - 1)) * HordeScale, rapid = 80d;
+            double small = (18 + 4 * (Bounded(4) - 1)) * HordeScale, swarm = 80d;
             double progress = (Bounded(round) - Bounded(4)) /
-                              (Bounded(10) - Bounded(4));
-            double cycleBase = small + (rapid - small) * progress +
+                              (Bounded(GauntletPlan.RoundsPerCycle) - Bounded(4));
+            double cycleBase = small + (swarm - small) * progress +
                                15 * Math.Max(0, cycle - 1);
             return (int)Math.Min(500, Math.Ceiling(cycleBase * (0.5 + 0.5 *
                 Math.Max(1, players))));
         }
         internal static int HordeRewardSlots(int round, int cycle, int players)
         {
-            double rounds = Bounded(round);
+            double bounded = Bounded(round);
             // At bounded round 3, cycle 1 and two players, the schedule is 26, and 26 × 1.5 × 1.25
             // = 48.75 rounds up to 49. Each later cycle adds 12 to the schedule.
-            double schedule = 18 + 4 * (rounds - 1) + 12 * Math.Max(0, cycle - 1);
+            double schedule = 18 + 4 * (bounded - 1) + 12 * Math.Max(0, cycle - 1);
             return (int)Math.Min(500, Math.Ceiling(schedule *
                 (0.5 + 0.5 * Math.Max(1, players)) * HordeScale));
         }
@@ -67,7 +67,7 @@ namespace BazaarGauntlet
         internal static int HordeCostCeiling(int round, int cycle)
         {
             // In the first cycle the ceiling grows 27% per bounded round, so round 1 gives 40 and
-            // round 5 gives 104. Later cycles have no ceiling.
+            // round 5 gives 301. Later cycles have no ceiling.
             return cycle <= 1 ? (int)Math.Round(40 * Math.Pow(1.27, Bounded(round) - 1)) : int.MaxValue;
         }
         internal static int SpeciesWeight(
@@ -115,7 +115,7 @@ namespace BazaarGauntlet
         }
         internal static void GreatTierRange(int round, int cycle, out int minimum, out int maximum)
         {
-            if (round >= 10) minimum = maximum = 3;
+            if (round >= GauntletPlan.RoundsPerCycle) minimum = maximum = 3;
             else if (cycle > 1) { minimum = 2; maximum = 3; }
             else minimum = maximum = 1;
         }
@@ -127,7 +127,7 @@ namespace BazaarGauntlet
                            HordeScale * EarlyBoost(round) * HordePopulationRatio(round, cycle, players));
         }
         internal static bool AdvancesDifficultyStage(int completedRound)
-        { return completedRound > 0 && completedRound <= 10 &&
+        { return completedRound > 0 && completedRound <= GauntletPlan.RoundsPerCycle &&
                  completedRound % 2 == 0; }
         /// <summary>
         /// This raises a slow selected scaling to the minimum. A selected 2 against a minimum of

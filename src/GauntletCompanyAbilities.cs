@@ -13,7 +13,7 @@ namespace BazaarGauntlet
     {
         static void Pulse(CommanderDef def, CharacterBody leader)
         {
-            foreach (var body in (def.Allies ? Allies(leader.corePosition, def.Radius) : Foes(leader.corePosition, def.Radius)).ToArray())
+            foreach (var body in (def.TargetsAllies ? Allies(leader.corePosition, def.Radius) : Foes(leader.corePosition, def.Radius)).ToArray())
                 switch (def.Ability)
                 {
                     case CommandAbility.Carapace: body.healthComponent.AddBarrier(body.healthComponent.fullCombinedHealth * def.Power); break;

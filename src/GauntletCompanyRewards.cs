@@ -34,7 +34,7 @@ namespace BazaarGauntlet { internal static class GauntletCompanyDamage { private
     /// Runs the original first, then stamps Solus probes deployed by a commander-6 unit with
     /// profile 13.
     /// </summary>
-    private static void Deploy(On.RoR2.CharacterMaster.orig_AddDeployable original,CharacterMaster owner,Deployable deployable,DeployableSlot slot){original(owner,deployable,slot);if(!NetworkServer.active||slot!=DeployableSlot.RoboBallMini||!owner||!deployable)return;var unit=owner.GetComponent<GauntletCompanyUnit>();if(unit&&unit.Commander==6)Stamp(deployable.GetComponent<CharacterMaster>(),13,NaturalSlots());}
+    private static void Deploy(On.RoR2.CharacterMaster.orig_AddDeployable original,CharacterMaster owner,Deployable deployable,DeployableSlot slot){original(owner,deployable,slot);if(!NetworkServer.active||slot!=DeployableSlot.RoboBallMini||!owner||!deployable)return;var unit=owner.GetComponent<GauntletCompanyUnit>();if(unit&&unit.Commander==6)Stamp(deployable.GetComponent<CharacterMaster>(),GauntletCompanyDamagePolicy.SolusProbe,NaturalSlots());}
     private static void Recalculate(CharacterBody body,R2API.RecalculateStatsAPI.StatHookEventArgs stats){if(!marker||!body||!body.inventory||!body.teamComponent||body.teamComponent.teamIndex!=TeamIndex.Player||!GauntletMode.IsActive(Run.instance))return;stats.damageTotalMult*=GauntletCompanyDamagePolicy.Multiplier(body.inventory.GetItemCountPermanent(marker));}
 }
 internal static class GauntletCompanyDamagePolicy { internal const int Profiles=13, SolusProbe=13;

@@ -90,5 +90,5 @@ namespace BazaarGauntlet { internal sealed class GauntletController : MonoBehavi
     /// into int range. After the first cycle it treats every round as round 10, so cycle 2 round 3
     /// already uses the final advantage.
     /// </summary>
-    internal void UpdateLevelFloor(int previousLevel=-1){if(!Run){return;}if(!NetworkServer.active){NativeAccess.RaiseEnemyLevel(Run,RemoteEnemyLevel,previousLevel);return;}if(!TeamManager.instance||Flow.Round<1||!ArenaReady||ShuttingDown)return;int player=(int)Math.Min((uint)int.MaxValue,TeamManager.instance.GetTeamLevel(TeamIndex.Player));int effectiveRound=Flow.Cycle>1?10:Flow.Round;NativeAccess.RaiseEnemyLevel(Run,GauntletPlan.EnemyLevelFloor(Run.ambientLevelFloor,player,effectiveRound,StartingAdvantage,FinalAdvantage),previousLevel);}
+    internal void UpdateLevelFloor(int previousLevel=-1){if(!Run){return;}if(!NetworkServer.active){NativeAccess.RaiseEnemyLevel(Run,RemoteEnemyLevel,previousLevel);return;}if(!TeamManager.instance||Flow.Round<1||!ArenaReady||ShuttingDown)return;int playerLevel=(int)Math.Min((uint)int.MaxValue,TeamManager.instance.GetTeamLevel(TeamIndex.Player));int effectiveRound=Flow.Cycle>1?GauntletPlan.RoundsPerCycle:Flow.Round;NativeAccess.RaiseEnemyLevel(Run,GauntletPlan.EnemyLevelFloor(Run.ambientLevelFloor,playerLevel,effectiveRound,StartingAdvantage,FinalAdvantage),previousLevel);}
 }}

@@ -16,13 +16,13 @@ internal sealed class GauntletDropBudget {
     internal int Target { get; }
     internal static double Expected(int round, int players, float multiplier, int cycle = 1) {
         if (float.IsNaN(multiplier) || multiplier <= 0) return 0;
-        int clamped = Math.Max(1, Math.Min(10, round));
-        double target = 25d * Math.Max(1, players) - 7;
-        double base_ = 1d + 3d * (clamped - 1) / 9d;
+        int clamped = Math.Max(1, Math.Min(GauntletPlan.RoundsPerCycle, round));
+        double allowance = 25d * Math.Max(1, players) - 7;
+        double roundFactor = 1d + 3d * (clamped - 1) / 9d;
         double population = GauntletBalance.HordePopulationRatio(clamped, cycle, players);
         // With 2 players, round 1, multiplier 1.6 and population ratio 1, this gives (50 - 7) · 1
         // / 25 = 1.72 drops. At round 10 the base factor is 4, giving 6.88.
-        return Math.Max(0, target) * base_ / 25 * (multiplier / 1.6f) * population;
+        return Math.Max(0, allowance) * roundFactor / 25 * (multiplier / GauntletBalance.DropMultiplier) * population;
     }
     internal GauntletDropBudget(int enemies, double desired, double roundingRoll) {
         RemainingEnemies = Math.Max(0, enemies);

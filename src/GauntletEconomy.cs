@@ -30,9 +30,9 @@ internal sealed class GauntletEconomy : MonoBehaviour {
         if (!Enabled || !NetworkServer.active || !owner || owner.ShuttingDown) return;
         // For cycle 2, round 3 the key is 13. Keys keep rising across cycles, which is how
         // GauntletRoundIncome rejects replays.
-        long round = (owner.Flow.Cycle - 1) * 10L + owner.Flow.Round;
+        long roundKey = (owner.Flow.Cycle - 1L) * GauntletPlan.RoundsPerCycle + owner.Flow.Round;
         var players = PlayerCharacterMasterController.instances.Where(p => p && p.isConnected && p.master).Select(p => (ulong)p.master.netId.Value);
-        if (!income.Complete(round, players)) return;
+        if (!income.Complete(roundKey, players)) return;
         uint amount = owner.Shop.ClearReward(items);
         income.Price(amount);
         foreach (var player in PlayerCharacterMasterController.instances)

@@ -16,10 +16,10 @@ internal sealed class GauntletEncounterGate<T> where T : class {
     /// Cycle 1, round 3 gives 6 for the boss and 5 for the horde. The result is clamped below
     /// int.MaxValue.
     /// </summary>
-    internal int NativeIndex => (int)System.Math.Min(int.MaxValue - 1, (long)(Cycle - 1) * 10 * 2 + (Round - 1) * 2 + (Phase == GauntletPhase.Boss ? 2 : 1));
+    internal int NativeIndex => (int)System.Math.Min(int.MaxValue - 1, (long)(Cycle - 1) * GauntletPlan.RoundsPerCycle * 2 + (Round - 1) * 2 + (Phase == GauntletPhase.Boss ? 2 : 1));
     internal bool TryBegin(int cycle, int round, GauntletPhase phase) {
         // Refused while a begin is pending or while an attached wave has not cleared.
-        if (cycle < 1 || round < 1 || round > 10 || phase is not (GauntletPhase.Horde or GauntletPhase.Boss) || Pending || (Current != null && !Cleared)) return false;
+        if (cycle < 1 || round < 1 || round > GauntletPlan.RoundsPerCycle || phase is not (GauntletPhase.Horde or GauntletPhase.Boss) || Pending || (Current != null && !Cleared)) return false;
         if (Cycle == 0) { if (phase != GauntletPhase.Horde) return false; }
         else if (cycle != Cycle || round != Round || ((!CanRetry || phase != Phase) && (!Cleared || Phase != GauntletPhase.Horde || phase != GauntletPhase.Boss))) return false;
         Cycle = cycle; Round = round; Phase = phase; Current = null; Pending = true; Committed = false; Cleared = false; CanRetry = false; return true;

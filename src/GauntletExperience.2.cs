@@ -11,7 +11,7 @@ namespace BazaarGauntlet
             On.RoR2.ExperienceManager.AwardExperience += Award;
         }
 
-        private static GauntletController activeDeath;
+        private static GauntletController killController;
 
         private static void EnemyKilled(On.RoR2.DeathRewards.orig_OnKilledServer original, DeathRewards rewards, DamageReport report)
         {
@@ -19,15 +19,15 @@ namespace BazaarGauntlet
             if (!UnityEngine.Networking.NetworkServer.active || !controller || report == null || report.victimTeamIndex == TeamIndex.Player) {
                 original(rewards, report); return;
             }
-            GauntletController previous = activeDeath; activeDeath = controller;
-            try { original(rewards, report); } finally { activeDeath = previous; }
+            GauntletController previous = killController; killController = controller;
+            try { original(rewards, report); } finally { killController = previous; }
         }
 
         private static void Award(On.RoR2.ExperienceManager.orig_AwardExperience original, ExperienceManager manager, Vector3 position, CharacterBody body, ulong amount)
         {
-            if (UnityEngine.Networking.NetworkServer.active && activeDeath && activeDeath == GauntletController.Current &&
+            if (UnityEngine.Networking.NetworkServer.active && killController && killController == GauntletController.Current &&
                 body && body.master && body.master.teamIndex == TeamIndex.Player) {
-                amount = activeDeath.Experience.Scale(amount);
+                amount = killController.Experience.Scale(amount);
             }
             original(manager, position, body, amount);
         }

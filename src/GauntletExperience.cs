@@ -1,5 +1,5 @@
 /*
- * EnemyKilled records the current controller in activeDeath while the native kill runs. It
+ * EnemyKilled records the current controller in killController while the native kill runs. It
  * restores the previous value in finally so nested kills unwind correctly. Award scales experience
  * only while that recorded controller is still current and the recipient's master is on the player
  * team.
@@ -11,7 +11,7 @@ namespace BazaarGauntlet {
 // Only experience awarded to players while an enemy kill is processed during the gauntlet
 // is scaled; other experience sources remain native.
 internal static class GauntletExperience {
-    private static GauntletController activeDeath;
+    private static GauntletController killController;
     internal static void Install() {
         On.RoR2.DeathRewards.OnKilledServer += EnemyKilled;
         On.RoR2.ExperienceManager.AwardExperience += Award;
@@ -19,13 +19,13 @@ internal static class GauntletExperience {
     private static void EnemyKilled(On.RoR2.DeathRewards.orig_OnKilledServer original, DeathRewards rewards, DamageReport report) {
         var current = GauntletController.Current;
         if (!NetworkServer.active || !current || report == null || report.victimTeamIndex == TeamIndex.Player) { original(rewards, report); return; }
-        var previous = activeDeath; activeDeath = current;
-        try { original(rewards, report); } finally { activeDeath = previous; }
+        var previous = killController; killController = current;
+        try { original(rewards, report); } finally { killController = previous; }
     }
     private static void Award(On.RoR2.ExperienceManager.orig_AwardExperience original, ExperienceManager manager, UnityEngine.Vector3 position, CharacterBody body, ulong amount) {
         // Scale keeps state, so each scaled award advances its odd-half alternation.
-        if (NetworkServer.active && activeDeath && activeDeath == GauntletController.Current && body && body.master && body.master.teamIndex == TeamIndex.Player)
-            amount = activeDeath.Experience.Scale(amount);
+        if (NetworkServer.active && killController && killController == GauntletController.Current && body && body.master && body.master.teamIndex == TeamIndex.Player)
+            amount = killController.Experience.Scale(amount);
         original(manager, position, body, amount);
     }
 }

@@ -22,9 +22,9 @@ internal static class GauntletLootPolicy
     internal static int BoostGold(int value) =>
         (int)Math.Round(value * 1.2, MidpointRounding.AwayFromZero);
 
-    /// <summary>Maps the legacy ordinary 0.72 chance to the requested new separate 1.6 chance.</summary>
+    /// <summary>Maps the legacy ordinary 0.72 chance to the separate 1.6 default.</summary>
     internal static float TenRoundDrops(float value) =>
         Math.Abs(value - 0.72f) < 0.00001f
-            ? 1.6f
+            ? GauntletBalance.DropMultiplier
             : value;
 }

@@ -16,11 +16,11 @@ internal static class GauntletMerchantPrices
         // minutes; one player at minute zero gives 1.0 and a price of 25.
         if (run.stageClearCount is 0)
         {
-            float play = run.participatingPlayerCount;
-            var stage = Mathf.Floor(run.GetRunStopwatch() * (1f / 60f));
-            difficulty = 0.7f + play * 0.3f +
+            float players = run.participatingPlayerCount;
+            var minutes = Mathf.Floor(run.GetRunStopwatch() * (1f / 60f));
+            difficulty = 0.7f + players * 0.3f +
                          0.046f * DifficultyCatalog.GetDifficultyDef(run.selectedDifficulty).scalingValue *
-                         Mathf.Pow(play, 0.2f) * stage;
+                         Mathf.Pow(players, 0.2f) * minutes;
         }
         return (int)Math.Min(int.MaxValue, Math.Max(1d, 25d * Mathf.Pow(difficulty, 1.25f)));
     }

@@ -10,7 +10,7 @@ internal sealed class GauntletShopTag : MonoBehaviour
 
     private void Start()
     {
-        if (Slot == 24)
+        if (Slot == GauntletShop.Ready)
         {
             // This slot keeps its interaction but renders nothing.
             foreach (var renderer in GetComponentsInChildren<Renderer>(true))

@@ -95,7 +95,7 @@ namespace BazaarGauntlet
         /// <summary>
         /// Round 10 leads to FinalDecision; every other round waits for the exit.
         /// </summary>
-        internal bool BossCleared() => Transition(GauntletPhase.Boss, Round == 10 ? GauntletPhase.FinalDecision : GauntletPhase.AwaitingExit);
+        internal bool BossCleared() => Transition(GauntletPhase.Boss, Round == GauntletPlan.RoundsPerCycle ? GauntletPhase.FinalDecision : GauntletPhase.AwaitingExit);
         internal bool EnterBazaar() => Transition(GauntletPhase.AwaitingExit, GauntletPhase.LoadingBazaar);
         internal bool BazaarLoaded() => Transition(GauntletPhase.LoadingBazaar, GauntletPhase.Shopping);
 
@@ -105,7 +105,7 @@ namespace BazaarGauntlet
             if (Phase != GauntletPhase.Shopping) return false;
             // Round 10 wraps to round 1 and opens the next Cycle. The round changes before the
             // transition, which cannot fail because the phase was just checked.
-            if (Round == 10) { Round = 1; ++Cycle; } else ++Round;
+            if (Round == GauntletPlan.RoundsPerCycle) { Round = 1; ++Cycle; } else ++Round;
             return Transition(GauntletPhase.Shopping, GauntletPhase.LoadingArena);
         }
         internal bool ClaimVictory() => Transition(GauntletPhase.FinalDecision, GauntletPhase.Won);
@@ -117,7 +117,7 @@ namespace BazaarGauntlet
         internal bool NextInPlace()
         {
             if (Phase != GauntletPhase.AwaitingExit) return false;
-            if (Round == 10) { Round = 1; ++Cycle; } else ++Round;
+            if (Round == GauntletPlan.RoundsPerCycle) { Round = 1; ++Cycle; } else ++Round;
             return Transition(GauntletPhase.AwaitingExit, GauntletPhase.Horde);
         }
         /// <summary>

@@ -21,7 +21,7 @@ namespace BazaarGauntlet
             {
                 for (var t = type; t != null; t = t.BaseType)
                 {
-                    MemberInfo found = method ? t.GetMethod(name, Flags, null, Type.EmptyTypes, null) ?? (MemberInfo)Array.Find(t.GetMethods(Flags), m => m.Name == name)
+                    MemberInfo found = method ? t.GetMethod(name, Flags, null, Type.EmptyTypes, null) ?? Array.Find(t.GetMethods(Flags), m => m.Name == name)
                         : (MemberInfo)t.GetField(name, Flags) ?? t.GetProperty(name, Flags);
                     if (found != null) return found;
                 }

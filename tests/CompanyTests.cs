@@ -151,7 +151,7 @@ public class CompanyTests
         var before = bodies.Select(State).ToArray();
         typeof(GauntletCompanies).GetMethod("Pulse", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { def, leader });
         var reached = Enumerable.Range(0, bodies.Length).Where(i => State(bodies[i]) != before[i]).ToArray();
-        Assert.Equal(def.Allies ? new[] { 0, 1 } : new[] { 3 }, reached);
+        Assert.Equal(def.TargetsAllies ? new[] { 0, 1 } : new[] { 3 }, reached);
         Game.End();
     }
 
