@@ -134,14 +134,14 @@ namespace BazaarGauntlet
 
         internal static void Ensure(FortressController fortress)
         {
-            FortressApproach Piece=fortress.GetComponent<FortressApproach>()??fortress.gameObject.AddComponent<FortressApproach>();
-            if(Piece.attempted||!fortress.InCastle) return;
-            Piece.attempted=true;
+            FortressApproach approach=fortress.GetComponent<FortressApproach>()??fortress.gameObject.AddComponent<FortressApproach>();
+            if(approach.attempted||!fortress.InCastle) return;
+            approach.attempted=true;
             if(fortress.State.Map!="ancientloft") return;
             // A failed build only logs: any graph change already made is rolled back, and castle
             // spawning goes on without the causeway.
-            try {Piece.Build(fortress);}
-            catch(Exception exception) {Piece.RestoreGraph();GauntletPlugin.Log.LogError("Main causeway unavailable; castle spawning continues. "+exception);}
+            try {approach.Build(fortress);}
+            catch(Exception exception) {approach.RestoreGraph();GauntletPlugin.Log.LogError("Main causeway unavailable; castle spawning continues. "+exception);}
         }
 
         private void Build(FortressController fortress)
@@ -192,14 +192,14 @@ namespace BazaarGauntlet
             // horizontal run is clamped to 0.01 so vertical links stay finite.
             void AddLink(int from,int to,int mask)
             {
-                Vector3 MapDistance=nodes[to].position-nodes[from].position;
-                Vector2 d=new(MapDistance.x,MapDistance.z);
+                Vector3 delta=nodes[to].position-nodes[from].position;
+                Vector2 d=new(delta.x,delta.z);
                 links.Add(new RoR2.Navigation.NodeGraph.Link
                 {
                     nodeIndexA=new(from),
                     nodeIndexB=new(to),
-                    distanceScore=MapDistance.magnitude,
-                    maxSlope=Mathf.Atan2(Mathf.Abs(MapDistance.y),Mathf.Max(0.01f,d.magnitude))*Mathf.Rad2Deg,
+                    distanceScore=delta.magnitude,
+                    maxSlope=Mathf.Atan2(Mathf.Abs(delta.y),Mathf.Max(0.01f,d.magnitude))*Mathf.Rad2Deg,
                     hullMask=mask
                 });
             }
@@ -210,7 +210,7 @@ namespace BazaarGauntlet
             }
             // Collects the three nodes of the route's very first and very last rows, which are
             // later stitched to the existing ground graph.
-            List<int> source=[];
+            List<int> endpointNodes=[];
             int[] previousRow=[];
             for(int segment=0;segment<Route.Length-1;segment++)
             {
@@ -231,7 +231,7 @@ namespace BazaarGauntlet
                         // Positions are converted to world space through the root transform and
                         // lifted 0.06 m above the surface.
                         nodes.Add(new RoR2.Navigation.NodeGraph.Node{position=root.transform.TransformPoint(point)+Vector3.up*.06f,flags=RoR2.Navigation.NodeFlags.None});
-                        if((segment==0&&row==0)||(segment==Route.Length-2&&row==rows)) source.Add(currentRow[lateral]);
+                        if((segment==0&&row==0)||(segment==Route.Length-2&&row==rows)) endpointNodes.Add(currentRow[lateral]);
                         // Mask 7 allows hulls 0, 1 and 2, the three tested in the check at the
                         // end.
                         if(lateral>0) AddPair(currentRow[lateral-1],currentRow[lateral],7);
@@ -249,13 +249,13 @@ namespace BazaarGauntlet
             }
             // A stitch needs a height difference within 1.2 m, a distance within 18 m, an existing
             // node with gateIndex 0, and no world geometry between points raised 1 m.
-            foreach(int node in source) for(int other=0;other<originalNodes.Length;other++)
+            foreach(int node in endpointNodes) for(int other=0;other<originalNodes.Length;other++)
             {
                 Vector3 from=nodes[node].position,to=nodes[other].position,distance=to-from;
                 if(Mathf.Abs(distance.y)>1.2f||distance.sqrMagnitude>18*18||originalNodes[other].gateIndex!=0) continue;
                 // Drops the hull bits the existing node forbids; if none remain, no link is made.
                 int mask=0x7&~(int)originalNodes[other].forbiddenHulls;
-                if(mask==0||Physics.Linecast(from+Vector3.up,to+Vector3.up,(int)RoR2.LayerIndex.world.mask)) continue;
+                if(mask==0||Physics.Linecast(from+Vector3.up,to+Vector3.up,RoR2.LayerIndex.world.mask)) continue;
                 AddPair(node,other,mask);
             }
             // Links are sorted by source node so each node's links are contiguous. OrderBy is
@@ -459,7 +459,7 @@ namespace BazaarGauntlet
                 foreach(var entry in groups)
                 {
                     int module=entry.Key/library.Surfaces.Length-2;
-                    int material=entry.Key%library.Surfaces.Length;
+                    int surface=entry.Key%library.Surfaces.Length;
                     Transform parent=structure.transform;
                     // One anchor is created per moving group and reused for its other surfaces;
                     // static batches parent straight to the structure.
@@ -477,7 +477,7 @@ namespace BazaarGauntlet
                     }
                     // Batches use 32-bit indices because combined parts can exceed 65535 vertices.
                     // The mesh goes to the lifetime list, unlike the cached per-part meshes.
-                    Mesh mesh=new(){name="Castle batched "+module+" "+library.Surfaces[material].Name,indexFormat=UnityEngine.Rendering.IndexFormat.UInt32};
+                    Mesh mesh=new(){name="Castle batched "+module+" "+library.Surfaces[surface].Name,indexFormat=UnityEngine.Rendering.IndexFormat.UInt32};
                     mesh.CombineMeshes(entry.Value.ToArray());
                     mesh.RecalculateBounds();
                     lifetime.Meshes.Add(mesh);
@@ -485,10 +485,10 @@ namespace BazaarGauntlet
                     rendered.transform.SetParent(parent,false);
                     rendered.layer=RoR2.LayerIndex.defaultLayer.intVal;
                     rendered.GetComponent<MeshFilter>().sharedMesh=mesh;
-                    rendered.GetComponent<MeshRenderer>().sharedMaterial=surfaces[material];
+                    rendered.GetComponent<MeshRenderer>().sharedMaterial=surfaces[surface];
                     // Only static, non-energy batches get collision, so moving heads and energy
                     // surfaces have none.
-                    if(module==-1&&library.Surfaces[material].Name!="energy") AddHullCollision(rendered,mesh);
+                    if(module==-1&&library.Surfaces[surface].Name!="energy") AddHullCollision(rendered,mesh);
                 }
                 return structure;
             }
@@ -536,13 +536,13 @@ namespace BazaarGauntlet
             transform.localRotation=Quaternion.Euler(0,seconds*10,0);
             if(glow&&Fortress)
             {
-                FortressModuleState health=Fortress.State.Modules[0];
+                FortressModuleState heart=Fortress.State.Modules[0];
                 // A Maximum of zero or less counts as full health, so no danger is shown.
-                float percent=health.Maximum>0?health.Health/health.Maximum:1;
+                float healthFraction=heart.Maximum>0?heart.Health/heart.Maximum:1;
                 // Danger is 0 at 40% health or more and rises to 1 at 0%. At 20% health it is 0.5,
                 // which puts the colour midway from blue to orange. The pulse then has amplitude
                 // 0.335 at 3.8 rad/s.
-                float danger=Mathf.Clamp01((.4f-percent)/.4f);
+                float danger=Mathf.Clamp01((.4f-healthFraction)/.4f);
                 block.SetColor("_EmColor",Color.Lerp(new(.18f,.76f,1),new(1,.35f,.12f),danger));
                 block.SetFloat("_EmPower",1.55f+(.16f+danger*.35f)*Mathf.Sin(seconds*(1.8f+danger*4f)));
                 // A property block changes only this renderer, leaving the shared energy material

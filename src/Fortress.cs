@@ -131,7 +131,7 @@ namespace BazaarGauntlet
                 // Module must be below 16, Attachment must be 0, 1 or 2, and Surface must index a
                 // surface already read.
                 if (part.Module < 0 ||
-                    part.Module >= 16 ||
+                    part.Module >= FortressTree.ModuleCount ||
                     part.Attachment < 0 ||
                     part.Attachment > 2 ||
                     part.Surface < 0 ||
@@ -160,7 +160,7 @@ namespace BazaarGauntlet
                     // Maximum has no upper cap. A Minimum equal to Maximum pins the part to one
                     // exact rank: 2..2 shows only at rank 2.
                     if (condition.Upgrade < 0 ||
-                        condition.Upgrade >= 26 ||
+                        condition.Upgrade >= (int)FortressUpgrade.Count ||
                         condition.Minimum < 0 ||
                         condition.Maximum < condition.Minimum)
                     {

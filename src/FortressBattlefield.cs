@@ -108,14 +108,14 @@ namespace BazaarGauntlet
             // The original runs first so SceneInfo.instance is set before Ensure reads it.
             original(info);
             var owner = GauntletController.Current;
-            if (owner && info.sceneDef && info.sceneDef.cachedName == "golemplains")
+            if (owner && info.sceneDef && info.sceneDef.cachedName == FortressPlacement.SceneName)
                 Ensure(owner);
         }
 
         internal static FortressBattlefield Ensure(GauntletController owner)
         {
             if (!owner || owner.ShuttingDown || !SceneInfo.instance || !SceneInfo.instance.sceneDef
-                || SceneInfo.instance.sceneDef.cachedName != "golemplains") return null;
+                || SceneInfo.instance.sceneDef.cachedName != FortressPlacement.SceneName) return null;
             // Reuses the first unreleased component, so repeated calls share one arena; a released
             // component is never revived, and a new one is added instead.
             var field = owner.GetComponents<FortressBattlefield>()
@@ -491,13 +491,13 @@ namespace BazaarGauntlet
             // it, so the next call rebuilds every surface with the current skin colors.
             if (arenaMaterials.Count == 0)
             {
-                var colors = GauntletCosmetics.Skin(appliedSkin);
+                var skin = GauntletCosmetics.Skin(appliedSkin);
                 try
                 {
                     // Either every surface gets its material or none is kept.
                     foreach (var surface in arenaSurfaces)
                         arenaMaterials.Add(surface.Name,
-                            ArenaMaterials.Create(surface, ownedTextures, colors));
+                            ArenaMaterials.Create(surface, ownedTextures, skin));
                 }
                 catch
                 {
@@ -576,7 +576,7 @@ namespace BazaarGauntlet
             // Outside combat, or once the controller is gone or shutting down, timers are cleared
             // so no one is teleported on stale times.
             if (!owner || owner.ShuttingDown || !owner.Fortress.IsCombat) { stranded.Clear(); return; }
-            var present = new HashSet<CharacterBody>();
+            var offFloor = new HashSet<CharacterBody>();
             foreach (var team in TeamComponent.GetTeamMembers(TeamIndex.Monster))
             {
                 var body = team ? team.body : null;
@@ -589,7 +589,7 @@ namespace BazaarGauntlet
                 // and no more than 24 m below it; height above is not limited here.
                 var offset = body.corePosition - Origin;
                 if (new Vector2(offset.x, offset.z).sqrMagnitude <= 174 * 174 && offset.y >= -24f) continue;
-                present.Add(body);
+                offFloor.Add(body);
                 // The first tick outside only starts the timer. The body is moved once it has been
                 // out for 3 s, which with 1 s ticks takes about 3 to 4 s.
                 if (!stranded.TryGetValue(body, out var since)) { stranded[body] = Time.fixedTime; continue; }
@@ -619,7 +619,7 @@ namespace BazaarGauntlet
             }
             // Drops entries for destroyed bodies and for bodies that are back on the floor or no
             // longer eligible.
-            foreach (var body in stranded.Keys.Where(body => !body || !present.Contains(body)).ToArray())
+            foreach (var body in stranded.Keys.Where(body => !body || !offFloor.Contains(body)).ToArray())
                 stranded.Remove(body);
         }
 

@@ -14,8 +14,8 @@ namespace BazaarGauntlet
         GameObject panel;
         GameObject council;
         GameObject brazierArrow, brazierTarget;
-        TextMeshProUGUI heading, hint, coreLabel, renownLabel, councilStatus;
-        Image coreBar;
+        TextMeshProUGUI heading, hint, statusLabel, renownLabel, councilStatus;
+        Image progressBar;
         readonly System.Collections.Generic.List<Row> rows = new System.Collections.Generic.List<Row>();
         float nextUpdate;
         static readonly string[] Numerals = { "I", "II", "III", "IV", "V" };
@@ -23,7 +23,7 @@ namespace BazaarGauntlet
         sealed class Row
         {
             public int Commander;
-            public Image Background, Button;
+            public Image Background, ButtonImage;
             public MPButton Action;
             public TextMeshProUGUI Name, Detail, Label, Tier;
             public float ConfirmUntil;
@@ -65,8 +65,8 @@ namespace BazaarGauntlet
 
             heading = Label(panel, "Round", new Vector2(12f, -4f), new Vector2(280f, 21f), 16f);
             hint = Label(panel, "Next", new Vector2(12f, -25f), new Vector2(496f, 17f), 12f);
-            coreLabel = Label(panel, "Core", new Vector2(302f, -4f), new Vector2(206f, 21f), 16f);
-            coreLabel.alignment = TextAlignmentOptions.TopRight;
+            statusLabel = Label(panel, "Core", new Vector2(302f, -4f), new Vector2(206f, 21f), 16f);
+            statusLabel.alignment = TextAlignmentOptions.TopRight;
             renownLabel = Label(panel, "Renown", new Vector2(12f, -45f), new Vector2(496f, 17f), 12f);
             renownLabel.color = new Color(0.91f, 0.75f, 0.42f);
 
@@ -78,9 +78,9 @@ namespace BazaarGauntlet
             bar.pivot = new Vector2(0f, 0f);
             bar.anchoredPosition = Vector2.zero;
             bar.sizeDelta = new Vector2(0f, 3f);
-            coreBar = barObject.GetComponent<Image>();
-            coreBar.color = new Color(0.35f, 0.83f, 1f);
-            coreBar.raycastTarget = false;
+            progressBar = barObject.GetComponent<Image>();
+            progressBar.color = new Color(0.35f, 0.83f, 1f);
+            progressBar.raycastTarget = false;
             BuildCouncil(hud);
             BuildBrazierArrow(hud);
         }
@@ -88,7 +88,7 @@ namespace BazaarGauntlet
         void BuildBrazierArrow(HUD hud)
         {
             brazierTarget = new GameObject("Brazier arrow target");
-            brazierTarget.transform.position = GauntletShop.Position(24);
+            brazierTarget.transform.position = GauntletShop.Position(GauntletShop.Ready);
             brazierArrow = new GameObject("Brazier direction", typeof(RectTransform));
             brazierArrow.SetActive(false);
             brazierArrow.transform.SetParent(hud.mainContainer.transform, false);
@@ -227,7 +227,7 @@ namespace BazaarGauntlet
                 row.Detail.color = new Color(0.7f, 0.78f, 0.84f);
                 int index = i;
                 row.Action = Button(row.Background.gameObject, "Action", new Vector2(410f, -6f), new Vector2(126f, 28f),
-                    out row.Button, out row.Label, () => Pressed(index));
+                    out row.ButtonImage, out row.Label, () => CommanderPressed(index));
                 rows.Add(row);
             }
             foreach (Transform child in council.GetComponentsInChildren<Transform>(true))
@@ -252,7 +252,7 @@ namespace BazaarGauntlet
             nextUpdate = 0f;
         }
 
-        void Pressed(int commander)
+        void CommanderPressed(int commander)
         {
             GauntletController controller = GauntletController.Current;
             LocalUser user = User;
@@ -319,10 +319,10 @@ namespace BazaarGauntlet
             {
                 return;
             }
-            bool serverReplica = NetworkServer.active;
-            int visibleRound = serverReplica ? gauntlet.Flow.Round : gauntlet.RemoteRound;
-            int visibleCycle = serverReplica ? gauntlet.Flow.Cycle : gauntlet.RemoteCycle;
-            GauntletPhase phase = serverReplica ? gauntlet.Flow.Phase : gauntlet.RemotePhase;
+            bool onServer = NetworkServer.active;
+            int visibleRound = onServer ? gauntlet.Flow.Round : gauntlet.RemoteRound;
+            int visibleCycle = onServer ? gauntlet.Flow.Cycle : gauntlet.RemoteCycle;
+            GauntletPhase phase = onServer ? gauntlet.Flow.Phase : gauntlet.RemotePhase;
             bool combat = !gauntlet.Fortress.WaitingForStart &&
                 (phase == GauntletPhase.Horde || phase == GauntletPhase.Boss);
             bool bazaar = GauntletRounds.IsBazaar;
@@ -331,7 +331,7 @@ namespace BazaarGauntlet
                    gauntlet.SpawnQuota > 1 ? $"CHAMPIONS {gauntlet.Defeated}/{gauntlet.SpawnQuota}" : "CHAMPION")
                 : (phase == GauntletPhase.FinalDecision ? "VICTORY" : bazaar ? "BAZAAR" :
                    phase == GauntletPhase.AwaitingExit ? "MERCHANTS OPEN" : "PREPARATION");
-            heading.text = $"ROUND {visibleRound:00}/{10}  |  {mode}";
+            heading.text = $"ROUND {visibleRound:00}/{GauntletPlan.RoundsPerCycle}  |  {mode}";
             hint.text = phase == GauntletPhase.AwaitingExit
                 ? "Interact with the brazier to start the next round."
                 : combat
@@ -348,12 +348,12 @@ namespace BazaarGauntlet
             {
                 hint.text += $"  |  Cycle {visibleCycle}";
             }
-            coreLabel.text = combat ? $"ENEMY LV {gauntlet.Run.ambientLevelFloor:0}" :
+            statusLabel.text = combat ? $"ENEMY LV {gauntlet.Run.ambientLevelFloor:0}" :
                 phase == GauntletPhase.AwaitingExit ? gauntlet.ThemeName : "COLOSSEUM";
             float fraction = combat && phase == GauntletPhase.Horde && gauntlet.SpawnQuota > 0
                 ? Mathf.Clamp01((float)gauntlet.Defeated / gauntlet.SpawnQuota) : 1f;
-            coreBar.rectTransform.anchorMax = new Vector2(fraction, 0f);
-            coreBar.color = new Color(0.84f, 0.68f, 0.36f);
+            progressBar.rectTransform.anchorMax = new Vector2(fraction, 0f);
+            progressBar.color = new Color(0.84f, 0.68f, 0.36f);
             GauntletCompanies.View companies = gauntlet.Companies.For(user?.cachedMaster);
             long renown = companies != null ? companies.Renown : 0L;
             int active = companies != null ? companies.Companies.Count(company => !company.Fallen) : 0;
@@ -374,21 +374,20 @@ namespace BazaarGauntlet
             {
                 CommanderDef commander = GauntletCommandRoster.Commanders[row.Commander];
                 GauntletCompanies.CompanyView current = view?.Companies.FirstOrDefault(value => value.Commander == row.Commander);
-                bool greenCompany = current != null && !current.Fallen;
+                bool enlisted = current != null && !current.Fallen;
                 bool fallen = current != null && current.Fallen;
                 bool available = GauntletCompanies.Available(row.Commander, owner.Run);
                 bool unlocked = GauntletCommandRoster.Unlocked(commander.Tier, round, cycle);
                 row.Name.text = $"{commander.Name}  <size=11><color=#9fb3bf>{commander.LeaderName} + {commander.SquadSize} {commander.SquadName}</color></size>";
                 NetworkInstanceId invalid = NetworkInstanceId.Invalid;
-                string live = greenCompany && current.Units.Length > 0 && current.Units[0] != invalid
+                string live = enlisted && current.Units.Length > 0 && current.Units[0] != invalid
                     ? $"  ·  <color=#7fd38a>In the field, {current.Units.Skip(1).Count(unit => unit != invalid)}/{commander.SquadSize} squad</color>"
-                    : greenCompany ? "  ·  <color=#7fd38a>Marching with you</color>"
+                    : enlisted ? "  ·  <color=#7fd38a>Marching with you</color>"
                     : fallen ? "  ·  <color=#d9785f>Commander fallen</color>" : "";
                 row.Detail.text = commander.AbilityName + ": " + commander.AbilityText + live;
-                bool bind = fallen;
                 string action;
                 bool interactable;
-                if (greenCompany)
+                if (enlisted)
                 {
                     interactable = true;
                     action = Time.unscaledTime < row.ConfirmUntil ? "Confirm discharge" : "Discharge";
@@ -408,14 +407,14 @@ namespace BazaarGauntlet
                 else
                 {
                     interactable = renown >= commander.Cost;
-                    action = (bind ? "Rehire " : "Hire ") + commander.Cost.ToString("N0");
+                    action = (fallen ? "Rehire " : "Hire ") + commander.Cost.ToString("N0");
                 }
                 row.Action.interactable = interactable;
                 row.Label.text = action;
-                row.Button.color = greenCompany ? new Color(0.32f, 0.16f, 0.14f, 0.95f) :
+                row.ButtonImage.color = enlisted ? new Color(0.32f, 0.16f, 0.14f, 0.95f) :
                     interactable ? new Color(0.42f, 0.31f, 0.12f, 0.95f) : new Color(0.12f, 0.14f, 0.17f, 0.9f);
                 row.Label.color = interactable ? Color.white : new Color(0.55f, 0.6f, 0.65f);
-                row.Background.color = greenCompany ? new Color(0.09f, 0.13f, 0.1f, 0.88f) :
+                row.Background.color = enlisted ? new Color(0.09f, 0.13f, 0.1f, 0.88f) :
                     new Color(0.07f, 0.09f, 0.12f, 0.85f);
             }
         }
