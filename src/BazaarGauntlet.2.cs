@@ -49,7 +49,7 @@ namespace BazaarGauntlet
             foreach (PickupDropletController created in InstanceTracker
                          .GetInstancesList<PickupDropletController>()
                          .Where(value =>
-                             (bool)value &&
+                             value &&
                              !before.Contains(value)))
             {
                 created.gameObject.AddComponent<GauntletPaidLoot>();
@@ -74,7 +74,7 @@ namespace BazaarGauntlet
             foreach (GenericPickupController value in InstanceTracker
                          .GetInstancesList<GenericPickupController>()
                          .Where(value =>
-                             (bool)value &&
+                             value &&
                              !pickups.Contains(value)))
             {
                 value.gameObject.AddComponent<GauntletPaidLoot>();
@@ -82,7 +82,7 @@ namespace BazaarGauntlet
             foreach (PickupPickerController value in InstanceTracker
                          .GetInstancesList<PickupPickerController>()
                          .Where(value =>
-                             (bool)value &&
+                             value &&
                              !pickers.Contains(value)))
             {
                 value.gameObject.AddComponent<GauntletPaidLoot>();
@@ -469,17 +469,17 @@ namespace BazaarGauntlet
                 new Color(.60f, 1f, .70f),
                 new Color(.95f, .55f, .65f)
             };
-            for (int slot = 0; slot < 5; slot++)
+            for (int bay = 0; bay < 5; bay++)
             {
                 var lamp = new GameObject(
                     "Merchant alcove lamp",
                     typeof(Light));
                 lamp.transform.SetParent(root.transform, false);
                 lamp.transform.localPosition = new Vector3(
-                    -24 + slot * 12, 5f, -180f);
+                    -24 + bay * 12, 5f, -180f);
                 var light = lamp.GetComponent<Light>();
                 light.type = LightType.Point;
-                light.color = colours[slot];
+                light.color = colours[bay];
                 light.range = 13f;
                 light.intensity = 1.3f;
                 light.shadows = LightShadows.None;
@@ -490,12 +490,12 @@ namespace BazaarGauntlet
                 typeof(Light));
             brazier.transform.SetParent(root.transform, false);
             brazier.transform.localPosition = new Vector3(0f, 2.8f, -171f);
-            var ready = brazier.GetComponent<Light>();
-            ready.type = LightType.Point;
-            ready.color = new Color(1f, .53f, .16f);
-            ready.range = 10f;
-            ready.intensity = 2f;
-            ready.shadows = LightShadows.None;
+            var glow = brazier.GetComponent<Light>();
+            glow.type = LightType.Point;
+            glow.color = new Color(1f, .53f, .16f);
+            glow.range = 10f;
+            glow.intensity = 2f;
+            glow.shadows = LightShadows.None;
         }
 
         private void Update()

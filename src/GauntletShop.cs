@@ -44,7 +44,7 @@ namespace BazaarGauntlet {
         /// <summary>
         /// Ready is the highest slot, so loops running from 0 to Ready visit all 25 slots.
         /// </summary>
-        internal const int GreenTrade = 21, RedTrade = 22, Scrapper = 23, Ready = 24;
+        internal const int GreenTrade = GauntletShopPlan.GreenTrade, RedTrade = GauntletShopPlan.RedTrade, Scrapper = GauntletShopPlan.Scrapper, Ready = GauntletShopPlan.Ready;
         /// <summary>
         /// Server-side list of spawned shop objects. Entries can be destroyed Unity objects, which
         /// is why every query tests go before using it.
@@ -119,12 +119,12 @@ namespace BazaarGauntlet {
             LanguageAPI.Add("GAUNTLET_SHOP_GREEN_CONTEXT", "Trade for this green item");
             LanguageAPI.Add("GAUNTLET_SHOP_RED_CONTEXT", "Trade for this red item");
             terminalPrefab = Clone("LunarShopTerminal_prefab", "ArenaGauntletMerchantTerminal");
-            var cardProvider = FortressAssets.Load<InteractableSpawnCard>("iscScrapper_asset");
-            if (!cardProvider || !cardProvider.prefab)
+            var scrapperCard = FortressAssets.Load<InteractableSpawnCard>("iscScrapper_asset");
+            if (!scrapperCard || !scrapperCard.prefab)
                 throw new InvalidOperationException("Native scrapper prefab unavailable.");
             // The scrapper is cloned from the spawn card's prefab, not loaded directly by key like
             // the other prefabs.
-            scrapperPrefab = PrefabAPI.InstantiateClone(cardProvider.prefab,
+            scrapperPrefab = PrefabAPI.InstantiateClone(scrapperCard.prefab,
                 "ArenaGauntletMerchantScrapper", true);
             scrapperPrefab.AddComponent<GauntletShopTag>();
             for (int i = 0; i < dronePrefabs.Length; i++)
@@ -142,7 +142,7 @@ namespace BazaarGauntlet {
         /// <summary>
         /// These hooks are static and see every PurchaseInteraction and PickupPickerController in
         /// the game. Each one passes straight through to the original when the object has no
-        /// GauntletShopTag.
+        /// GauntletShopTag, except Choose, which also counts paid-loot picks as purchases.
         /// </summary>
         internal static void Install() {
             GauntletShopLoot.Install();
@@ -228,7 +228,7 @@ namespace BazaarGauntlet {
                 }
             // complete becomes true once all 25 slots have a live object. After that, Restock
             // returns at once until the next Open resets it.
-            complete = Enumerable.Range(0, 25).All(slot =>
+            complete = Enumerable.Range(0, GauntletShopPlan.SlotCount).All(slot =>
                 stock.Any(go => go && go.GetComponent<GauntletShopTag>().Slot == slot));
         }
         /// <summary>
@@ -236,8 +236,8 @@ namespace BazaarGauntlet {
         /// that slot on a later pass.
         /// </summary>
         private void Create(int slot) {
-            bool drone = slot >= 18 && slot < GreenTrade;
-            var source = slot == Scrapper ? scrapperPrefab : drone ? dronePrefabs[slot - 18] : terminalPrefab;
+            bool drone = slot >= GauntletShopPlan.DroneStart && slot < GreenTrade;
+            var source = slot == Scrapper ? scrapperPrefab : drone ? dronePrefabs[slot - GauntletShopPlan.DroneStart] : terminalPrefab;
             var go = UnityEngine.Object.Instantiate(source, Position(slot), Quaternion.identity);
             try {
                 var tag = go.GetComponent<GauntletShopTag>();
@@ -263,15 +263,15 @@ namespace BazaarGauntlet {
                         // as equipment.
                         purchase.NetworkcostType =
                             slot == Ready ? CostTypeIndex.None :
-                            slot >= 6 && slot < 12 ? CostTypeIndex.LunarCoin :
-                            slot >= 12 && slot < 18 ? CostTypeIndex.Money :
+                            slot >= GauntletShopPlan.LunarStart && slot < GauntletShopPlan.EquipmentStart ? CostTypeIndex.LunarCoin :
+                            slot >= GauntletShopPlan.EquipmentStart && slot < GauntletShopPlan.DroneStart ? CostTypeIndex.Money :
                             slot == GreenTrade ? CostTypeIndex.GreenItem :
                             slot == RedTrade ? CostTypeIndex.RedItem :
                             CostTypeIndex.Money;
                         // Lunar slots cost 2 coins, trades cost 1 item (taken by PayScrap), and
                         // items and equipment cost whatever Price gives.
                         purchase.Networkcost = slot == Ready ? 0 :
-                            slot >= 6 && slot < 12 ? 2 :
+                            slot >= GauntletShopPlan.LunarStart && slot < GauntletShopPlan.EquipmentStart ? 2 :
                             slot == GreenTrade || slot == RedTrade ? 1 :
                             Price(tag.Offer);
                         purchase.saleStarCompatible = false;
@@ -294,8 +294,8 @@ namespace BazaarGauntlet {
                 stock.Add(go);
                 // Lists are filled in creation order, not slot order. A slot that failed once is
                 // appended later, when a retry creates it.
-                if (slot < 6) prices.Add(purchase.cost);
-                else if (slot >= 12 && slot < 18) equipmentPrices.Add(purchase.cost);
+                if (slot < GauntletShopPlan.ItemChoices) prices.Add(purchase.cost);
+                else if (slot >= GauntletShopPlan.EquipmentStart && slot < GauntletShopPlan.DroneStart) equipmentPrices.Add(purchase.cost);
                 else if (drone)
                     dronePrices.Add(purchase.cost);
             } catch {
@@ -308,7 +308,7 @@ namespace BazaarGauntlet {
             List<PickupIndex> source;
             // Item slots pick a tier with RollTier from the three list sizes, then a uniform entry
             // from that list. Duplicates across item slots are allowed.
-            if (slot < 6) {
+            if (slot < GauntletShopPlan.ItemChoices) {
                 var tier = GauntletShopPricing.RollTier(owner.ArenaRng.nextNormalizedFloat,
                     run.availableTier1DropList.Count, run.availableTier2DropList.Count,
                     run.availableTier3DropList.Count);
@@ -319,8 +319,8 @@ namespace BazaarGauntlet {
             }
             // Other slots drop scrap-tagged items. This keeps the trade slots from offering scrap
             // for scrap.
-            source = slot < 12 ? run.availableLunarItemDropList :
-                slot < 18 ? run.availableEquipmentDropList :
+            source = slot < GauntletShopPlan.EquipmentStart ? run.availableLunarItemDropList :
+                slot < GauntletShopPlan.DroneStart ? run.availableEquipmentDropList :
                 slot == GreenTrade ? run.availableTier2DropList : run.availableTier3DropList;
             var candidates = source.Distinct().Where(index => {
                 var pickup = PickupCatalog.GetPickupDef(index);
@@ -351,20 +351,20 @@ namespace BazaarGauntlet {
         internal uint ClearReward(int items) {
             // With the shop open and all six item prices known, the reward comes from the real
             // prices.
-            if (opened && prices.Count == 6)
+            if (opened && prices.Count == GauntletShopPlan.ItemChoices)
                 return GauntletShopPricing.ClearReward(
                     prices, equipmentPrices, dronePrices, items);
             // Otherwise the reward is estimated: an expected item reward from the current small
             // chest price, plus one scaled-50 equipment price and scaled 40, 40 and 60 drone
             // prices.
-            uint talk = GauntletShopPricing.ExpectedReward(GauntletMerchantPrices.SmallChest(owner.Run), items);
-            uint trades = GauntletShopPricing.ClearReward(Array.Empty<int>(),
+            uint itemReward = GauntletShopPricing.ExpectedReward(GauntletMerchantPrices.SmallChest(owner.Run), items);
+            uint equipmentAndDroneReward = GauntletShopPricing.ClearReward(Array.Empty<int>(),
                 new[] { owner.Run.GetDifficultyScaledCost(50) },
                 new[] { owner.Run.GetDifficultyScaledCost(40), owner.Run.GetDifficultyScaledCost(40),
                     owner.Run.GetDifficultyScaledCost(60) }, items);
             // The sum is taken in 64-bit arithmetic and clamped to uint.MaxValue instead of
             // wrapping around.
-            return (uint)Math.Min(uint.MaxValue, (ulong)talk + trades);
+            return (uint)Math.Min(uint.MaxValue, (ulong)itemReward + equipmentAndDroneReward);
         }
 
         // Item slots share one claim group per item tier; every other slot is
@@ -385,7 +385,7 @@ namespace BazaarGauntlet {
         private int PurchaseTier(int slot) {
             // Returns -1 for slots outside 0–5, a missing object, or a non-item. Tier1 gives 0,
             // Tier2 gives 1, and every other tier gives 2.
-            if (slot < 0 || slot >= 6) return -1;
+            if (slot < 0 || slot >= GauntletShopPlan.ItemChoices) return -1;
             var offerSource = stock.FirstOrDefault(value => value &&
                 value.GetComponent<GauntletShopTag>().Slot == slot);
             var offer = offerSource
@@ -455,9 +455,9 @@ namespace BazaarGauntlet {
             } else {
                 // For example, "READY 2/3". It is broadcast only when the text changes, not on
                 // every tick.
-                string countdown = $"READY {plan.ReadyCount}/{players.Length}";
-                if (owner.ThemeName != countdown) {
-                    owner.ThemeName = countdown;
+                string readyText = $"READY {plan.ReadyCount}/{players.Length}";
+                if (owner.ThemeName != readyText) {
+                    owner.ThemeName = readyText;
                     GauntletNetwork.Broadcast(owner);
                 }
             }
@@ -492,8 +492,8 @@ namespace BazaarGauntlet {
                 .Select(p => p.master.netId.Value).ToArray();
             // Limits and groups are computed once from the current stock, so every player's mask
             // uses the same tiers.
-            int[] limits = Enumerable.Range(0, 25).Select(PurchaseLimit).ToArray();
-            int[] groups = Enumerable.Range(0, 25).Select(PurchaseGroup).ToArray();
+            int[] limits = Enumerable.Range(0, GauntletShopPlan.SlotCount).Select(PurchaseLimit).ToArray();
+            int[] groups = Enumerable.Range(0, GauntletShopPlan.SlotCount).Select(PurchaseGroup).ToArray();
             state.ShopBought = state.ShopPlayers.Select(id =>
                 plan.Mask(id, slot => limits[slot], slot => groups[slot])).ToArray();
             // Revision is bumped so receivers can detect that the masks changed.
@@ -546,7 +546,7 @@ namespace BazaarGauntlet {
         private static int PatronageTier(GauntletShopTag tag) {
             // Only Tier1 (0) and Tier2 (1) items in slots 0–5 qualify. Red items return -1, so
             // they are never free.
-            if (!tag || tag.Slot < 0 || tag.Slot >= 6) return -1;
+            if (!tag || tag.Slot < 0 || tag.Slot >= GauntletShopPlan.ItemChoices) return -1;
             var pickup = PickupCatalog.GetPickupDef(tag.Offer.pickupIndex);
             var item = pickup == null ? null : ItemCatalog.GetItemDef(pickup.itemIndex);
             return item == null ? -1 : item.tier == ItemTier.Tier1 ? 0
@@ -602,18 +602,18 @@ namespace BazaarGauntlet {
                 bool on = shop.plan.Toggle(id);
                 GauntletPortals.Announce(RoR2.Util.GetBestMasterName(body.master) + (on ? " is ready." : " is shopping."));
             } else {
-                int profitTier = PatronageTier(tag);
+                int patronageTier = PatronageTier(tag);
                 // Claim is taken before the grant. If the inventory cannot take the item, or the
                 // grant throws without increasing the item count, the claim is refunded.
-                if (profitTier >= 0 && shop.owner.Meta.Claim(body.master, profitTier)) {
+                if (patronageTier >= 0 && shop.owner.Meta.Claim(body.master, patronageTier)) {
                     // Patronage is a free item, not a counted purchase: it does not
                     // use the player's purchase allowance.
                     var inventory = body.inventory;
-                    var itemDef = PickupCatalog.GetPickupDef(tag.Offer.pickupIndex);
-                    if (inventory && !inventory.inventoryDisabled && itemDef != null
-                        && !inventory.IsItemDisabled(itemDef.itemIndex)) {
+                    var pickupDef = PickupCatalog.GetPickupDef(tag.Offer.pickupIndex);
+                    if (inventory && !inventory.inventoryDisabled && pickupDef != null
+                        && !inventory.IsItemDisabled(pickupDef.itemIndex)) {
                         long before = GauntletStartingItems.Count(inventory);
-                        try { inventory.GiveItemPermanent(itemDef.itemIndex, 1); }
+                        try { inventory.GiveItemPermanent(pickupDef.itemIndex, 1); }
                         catch (Exception e) {
                             if (GauntletStartingItems.Count(inventory) <= before)
                                 shop.owner.Meta.Refund(body.master);
