@@ -215,34 +215,33 @@ namespace BazaarGauntlet
 
     internal static class FortressVisuals
     {
-        static Material light;
+        static Material glowMaterial;
         static void Prepare()
         {
-            if (light) return;
+            if (glowMaterial) return;
             var shader = FortressAssets.Load<Shader>("HGStandard_shader");
             if (!shader) throw new InvalidOperationException(
                 "The native castle effect shader is unavailable.");
-            var water = new Color(.18f, .76f, 1f);
-            var template = new Material(shader) { name = "Castle weapon glow", color = water };
-            var material = template;
+            var glowColor = new Color(.18f, .76f, 1f);
+            var material = new Material(shader) { name = "Castle weapon glow", color = glowColor };
             if (material.HasProperty("_MainTex")) material.SetTexture("_MainTex", Texture2D.whiteTexture);
             if (material.HasProperty("_EmTex")) material.SetTexture("_EmTex", Texture2D.whiteTexture);
-            if (material.HasProperty("_EmColor")) material.SetColor("_EmColor", water);
+            if (material.HasProperty("_EmColor")) material.SetColor("_EmColor", glowColor);
             if (material.HasProperty("_EmPower")) material.SetFloat("_EmPower", 1.6f);
-            light = material;
+            glowMaterial = material;
         }
         internal static GameObject Build(FortressController fortress) =>
             FortressArchitecture.Build(fortress);
         internal static void Tracer(Vector3 from, Vector3 to)
         {
             Prepare();
-            var realized = new GameObject("Fortress repeater tracer");
-            var trace = realized.AddComponent<LineRenderer>();
-            realized.transform.position = from;
+            var tracerObject = new GameObject("Fortress repeater tracer");
+            var trace = tracerObject.AddComponent<LineRenderer>();
+            tracerObject.transform.position = from;
             FortressAimingHead.Aim(from, to, false);
             var sound = EntityStates.EngiTurret.EngiTurretWeapon.FireGauss.attackSoundString;
-            if (!string.IsNullOrEmpty(sound)) Util.PlaySound(sound, realized);
-            trace.sharedMaterial = light;
+            if (!string.IsNullOrEmpty(sound)) Util.PlaySound(sound, tracerObject);
+            trace.sharedMaterial = glowMaterial;
             trace.generateLightingData = true;
             trace.positionCount = 2;
             trace.SetPosition(0, from);
@@ -250,8 +249,8 @@ namespace BazaarGauntlet
             trace.startWidth = .1f;
             trace.endWidth = .035f;
             Object.Destroy(trace, .13f);
-            Object.Destroy(realized, 2f);
-            if (NetworkServer.active) GauntletNetwork.Send(18470,
+            Object.Destroy(tracerObject, 2f);
+            if (NetworkServer.active) GauntletNetwork.Send(GauntletNetwork.EffectMessage,
                 new FortressEffect { Run = GauntletController.Current.Run.netId,
                     Seed = GauntletController.Current.Run.seed, From = from, To = to });
         }
@@ -262,7 +261,7 @@ namespace BazaarGauntlet
             var explosion = FortressAssets.Load<GameObject>("OmniExplosionVFX_prefab");
             if (explosion) EffectManager.SpawnEffect(explosion,
                 new EffectData { origin = point, scale = radius }, false);
-            if (NetworkServer.active) GauntletNetwork.Send(18470,
+            if (NetworkServer.active) GauntletNetwork.Send(GauntletNetwork.EffectMessage,
                 new FortressEffect { Run = GauntletController.Current.Run.netId,
                     Seed = GauntletController.Current.Run.seed, From = point, To = point, Radius = radius });
         }

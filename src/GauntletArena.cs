@@ -145,9 +145,9 @@ namespace BazaarGauntlet
                         // The capsule spans 0.7 m to 2 m above the node with a 0.6 m radius. A
                         // node is kept only if that standing space is free of world geometry and
                         // bodies.
-                        Vector3 capsuleTop = position + Vector3.up * 0.7f;
-                        Vector3 capsuleBottom = position + Vector3.up * 2f;
-                        if (!Physics.CheckCapsule(capsuleTop, capsuleBottom, 0.6f,
+                        Vector3 capsuleBottom = position + Vector3.up * 0.7f;
+                        Vector3 capsuleTop = position + Vector3.up * 2f;
+                        if (!Physics.CheckCapsule(capsuleBottom, capsuleTop, 0.6f,
                                 LayerIndex.world.mask | LayerIndex.CommonMasks.characterBodiesOrDefault))
                             usable.Add(position);
                     }

@@ -101,9 +101,9 @@ internal sealed class GauntletCareerMenu : MonoBehaviour {
         label.offsetMin = new(8,4); label.offsetMax = new(-8,-4);
 
         panel = Box(root, "Arena career panel", Vector2.zero, new(1080,730), new(.025f,.035f,.05f,.99f));
-        var r = (RectTransform)panel.transform;
-        r.pivot = r.anchorMin = r.anchorMax = new(.5f,.5f);
-        r.anchoredPosition = Vector2.zero;
+        var panelRect = (RectTransform)panel.transform;
+        panelRect.pivot = panelRect.anchorMin = panelRect.anchorMax = new(.5f,.5f);
+        panelRect.anchoredPosition = Vector2.zero;
         // The panel gets its own canvas sorted at 100 so it draws over the select screen. The
         // nested canvas needs its own GraphicRaycaster to receive clicks.
         var ownCanvas = panel.AddComponent<Canvas>();
@@ -131,8 +131,8 @@ internal sealed class GauntletCareerMenu : MonoBehaviour {
     /// </summary>
     void LateUpdate() {
         if (entry && entry.activeSelf) PlaceEntry();
-        var active = panel && panel.activeSelf ? GetComponent<MPEventSystemLocator>()?.eventSystem?.currentTooltip : null;
-        var canvas = active ? active.tooltipCenterTransform.GetComponentInParent<Canvas>()?.rootCanvas : null;
+        var tooltip = panel && panel.activeSelf ? GetComponent<MPEventSystemLocator>()?.eventSystem?.currentTooltip : null;
+        var canvas = tooltip ? tooltip.tooltipCenterTransform.GetComponentInParent<Canvas>()?.rootCanvas : null;
         if (canvas && canvas.sortingOrder <= (panel ? panel.GetComponent<Canvas>().sortingOrder : 0))
             canvas.sortingOrder = (panel ? panel.GetComponent<Canvas>().sortingOrder : 0) + 1;
     }
@@ -146,15 +146,15 @@ internal sealed class GauntletCareerMenu : MonoBehaviour {
         var parent = entry.transform.parent as RectTransform;
         if (!ready || !parent) return;
         ((RectTransform)ready.transform).GetWorldCorners(readyCorners);
-        var a = parent.InverseTransformPoint(readyCorners[0]);
-        var b = parent.InverseTransformPoint(readyCorners[3]);
+        var bottomLeft = parent.InverseTransformPoint(readyCorners[0]);
+        var bottomRight = parent.InverseTransformPoint(readyCorners[3]);
         var rect = (RectTransform)entry.transform;
         // The entry matches the button's width. Local points are measured from the parent's pivot,
         // so subtracting xMin and yMin turns them into offsets from the bottom-left anchor. The
         // entry's top center then sits 8 units below the button.
-        rect.sizeDelta = new(Mathf.Abs(b.x-a.x),36);
-        rect.anchoredPosition = new((a.x+b.x)*.5f - parent.rect.xMin,
-            Mathf.Min(a.y,b.y) - parent.rect.yMin - 8);
+        rect.sizeDelta = new(Mathf.Abs(bottomRight.x-bottomLeft.x),36);
+        rect.anchoredPosition = new((bottomLeft.x+bottomRight.x)*.5f - parent.rect.xMin,
+            Mathf.Min(bottomLeft.y,bottomRight.y) - parent.rect.yMin - 8);
     }
     /// <summary>
     /// New GameObjects start on the default layer. Copying the controller's layer to the whole
@@ -203,7 +203,7 @@ internal sealed class GauntletCareerMenu : MonoBehaviour {
         Layer(content);
     }
     void Upgrades(GauntletCareer c){
-        string[] d={"Choose your starters, then unlock equipment, lunar items, reds, a fourth item and a fifth item.\nMaximum: five items + equipment, 21 loadout points, up to two reds. No Glory spent on run loadouts.",
+        string[] descriptions={"Choose your starters, then unlock equipment, lunar items, reds, a fourth item and a fifth item.\nMaximum: five items + equipment, 21 loadout points, up to two reds. No Glory spent on run loadouts.",
             "Rank 1: start with a free Cinder Warband or Chitin Phalanx. Rank 2: one extra active company per player.\nRank 3: automatically restore the first fallen commander once per run. Company damage stays intact.",
             "Rank 1: one free WHITE item purchase each merchant break. Rank 2: choose WHITE or GREEN.\nYour free purchase is extra: it never uses the round's normal item purchase limits."};
         string[] names={"ARMORY","BARRACKS","PATRONAGE"};
@@ -212,7 +212,7 @@ internal sealed class GauntletCareerMenu : MonoBehaviour {
         // height.
         for(int i=0;i<3;i++){int choice=i;int level=GauntletMetaPolicy.Rank(c,i);float y=-i*145;
             Label(content,$"<color=#e8c06b>{names[i]}</color>   {level}/{GauntletMetaPolicy.Costs[i].Length}",new(4,y),new(780,30),23);
-            Label(content,d[i],new(4,y-38),new(790,88),17);
+            Label(content,descriptions[i],new(4,y-38),new(790,88),17);
             // next of 0 marks the maximum rank. The unlock button works only below the maximum and
             // when the balance covers the cost; Persist runs only if Buy succeeds. After the loop,
             // 1 - Company switches between 0 and 1, and the company button needs at least one
@@ -234,8 +234,8 @@ internal sealed class GauntletCareerMenu : MonoBehaviour {
         int slots=GauntletMetaPolicy.Slots(c.Armory),cost=0,reds=0;
         // A negative category means the slot is empty or does not resolve, and it adds nothing.
         // Category 2 is counted as a red, and the picker uses that count to cap reds at two.
-        for(int i=0;i<slots;i++){int v=GauntletMetaprogression.Category(GauntletMetaprogression.Resolve(c.Items[i],false));if(v>=0){cost+=GauntletMetaPolicy.Cost(v);if(v==2)reds++;}}
-        var equipment=GauntletMetaprogression.Resolve(c.Equipment,true);int r=GauntletMetaprogression.Category(equipment);if(r>=0)cost+=GauntletMetaPolicy.Cost(r);
+        for(int i=0;i<slots;i++){int category=GauntletMetaprogression.Category(GauntletMetaprogression.Resolve(c.Items[i],false));if(category>=0){cost+=GauntletMetaPolicy.Cost(category);if(category==2)reds++;}}
+        var equipment=GauntletMetaprogression.Resolve(c.Equipment,true);int equipmentCategory=GauntletMetaprogression.Category(equipment);if(equipmentCategory>=0)cost+=GauntletMetaPolicy.Cost(equipmentCategory);
         Label(content,$"{cost}/{GauntletMetaPolicy.Budget(c.Armory)} loadout points  |  White 1 / Green 2 / Red 5 / Lunar 4 / Equipment 3 (lunar 4)\nBlank or unavailable item slots roll white/green. Enabled run drop pools decide eligibility; modded items are included.",new(4,0),new(1020,49),16);
         // If fewer slots exist than the remembered slot index, selection goes back to slot 0.
         // Equipment keeps its reserved index 5.
@@ -248,8 +248,8 @@ internal sealed class GauntletCareerMenu : MonoBehaviour {
         // NEXT does not check the page count; Render clamps page once the eligible list is known.
         MakeButton(content,"PREVIOUS",new(734,-117),new(140,34),()=>{page=Math.Max(0,page-1);Render();});MakeButton(content,"NEXT",new(884,-117),new(140,34),()=>{page++;Render();});
         var searchBox=Box(content,"Search",new(258,-117),new(460,34),new(.07f,.1f,.14f,1));
-        var sl=Label(searchBox,search,new(8,-3),new(442,28),16);
-        var input=searchBox.AddComponent<TMP_InputField>();input.textViewport=(RectTransform)searchBox.transform;input.textComponent=sl;input.text=search;
+        var searchLabel=Label(searchBox,search,new(8,-3),new(442,28),16);
+        var input=searchBox.AddComponent<TMP_InputField>();input.textViewport=(RectTransform)searchBox.transform;input.textComponent=searchLabel;input.text=search;
         // An unchanged value is ignored so that ending an edit does not rebuild the panel. The
         // rebuild destroys this field and makes a new one that starts with the saved search text.
         input.onEndEdit.AddListener(value=>{if(search==value)return;search=value;page=0;Render();});
@@ -328,7 +328,7 @@ internal sealed class GauntletCareerMenu : MonoBehaviour {
     }
     void Treasury(GauntletCareer c) {
         // A cosmetic costs 50 Glory. Buying is also blocked once 32 cosmetics are owned.
-        var catalog=GauntletCosmetics.Catalog;int price=50;bool canBuy=c.Balance>=price&&c.Cosmetics.Length<32;
+        var catalog=GauntletCosmetics.Catalog;int price=GauntletMetaPolicy.CosmeticCost;bool canBuy=c.Balance>=price&&c.Cosmetics.Length<GauntletMetaPolicy.MaxCosmetics;
         Label(content,$"Cosmetic skins and decorations for the colosseum. {price} Glory each, kept permanently. They never change gameplay.\n"+(GauntletMetaNetwork.IsHost(User)?"Everyone in your run sees your choices.":"Everyone sees the host's choices. Yours show when you host."),new(4,0),new(1020,49),17);
         if(catalog.Skins.Length+catalog.Decor.Length==0){Label(content,"No arena styles are available yet. They will arrive in a future update.",new(4,-80),new(1020,40),21);return;}
         Label(content,"<color=#e8c06b>ARENA SKIN</color>",new(4,-62),new(1020,30),23);
@@ -350,14 +350,14 @@ internal sealed class GauntletCareerMenu : MonoBehaviour {
     void Labors(GauntletCareer c) {
         // Each feat tuple is read as id, title, description and Glory reward. A feat counts as
         // done when its id is in the career's list.
-        var feats=GauntletMetaPolicy.Labors;int done=feats.Count(l=>c.Labors.Contains(l.Item1));
+        var feats=GauntletMetaPolicy.Labors;int done=feats.Count(l=>c.Labors.Contains(l.id));
         Label(content,$"FEATS OF THE ARENA    <color=#e8c06b>{done}/{feats.Length} complete</color>",new(4,0),new(1020,34),25);
         Label(content,"Feats of the arena. Each pays its Glory once, as soon as you achieve it. \"In one run\" counts must be reached within a single run.",new(4,-36),new(1020,24),16);
         // Feat cards sit in two columns 518 apart and rows 76 apart, with a green fill for
         // completed feats.
-        for(int i=0;i<feats.Length;i++){var l=feats[i];bool done2=c.Labors.Contains(l.Item1);var p=Box(content,l.Item2,new(i%2*518,-68-i/2*76),new(510,70),done2?new(.13f,.2f,.11f,1):new(.08f,.11f,.15f,1));
-            Label(p,(done2?"<color=#9be37a>COMPLETE</color>   ":$"<color=#e8c06b>+{l.Item4} Glory</color>   ")+l.Item2,new(10,-6),new(490,26),19);
-            Label(p,l.Item3,new(10,-34),new(490,32),15);}
+        for(int i=0;i<feats.Length;i++){var l=feats[i];bool completed=c.Labors.Contains(l.id);var card=Box(content,l.name,new(i%2*518,-68-i/2*76),new(510,70),completed?new(.13f,.2f,.11f,1):new(.08f,.11f,.15f,1));
+            Label(card,(completed?"<color=#9be37a>COMPLETE</color>   ":$"<color=#e8c06b>+{l.reward} Glory</color>   ")+l.name,new(10,-6),new(490,26),19);
+            Label(card,l.what,new(10,-34),new(490,32),15);}
     }
     /// <summary>
     /// The entry and panel are not children of this object, so disabling this component would not

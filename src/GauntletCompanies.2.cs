@@ -175,7 +175,7 @@ namespace BazaarGauntlet
             if (body && responsible) council.Council.Award(responsible.netId.Value, GauntletCommandRoster.Renown(body.baseMaxHealth, body.isElite, owner.RenownMultiplier));
         }
 
-        private bool Field => owner.ArenaReady && owner.Fortress.InCastle && !owner.Fortress.Leaving && !owner.ShuttingDown && !owner.Run.isGameOverServer && DirectorCore.instance;
+        private bool CanDeploy => owner.ArenaReady && owner.Fortress.InCastle && !owner.Fortress.Leaving && !owner.ShuttingDown && !owner.Run.isGameOverServer && DirectorCore.instance;
 
         private void FixedUpdate()
         {
@@ -184,7 +184,7 @@ namespace BazaarGauntlet
             foreach (var disconnected in requestBudgets.Keys.Where(connection => !NetworkServer.connections.Contains(connection)).ToArray())
                 requestBudgets.Remove(disconnected);
             if (owner.ShuttingDown) { if (deployments.Count > 0) WithdrawAll(); return; }
-            if (!Field) { if (deployments.Count > 0) WithdrawAll(); }
+            if (!CanDeploy) { if (deployments.Count > 0) WithdrawAll(); }
             else Reconcile();
             // A snapshot burst is bounded even under high-frequency state flapping; the periodic
             // refresh repairs transient network send failures without a defensive acknowledgement set.

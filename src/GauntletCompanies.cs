@@ -227,7 +227,7 @@ internal sealed partial class GauntletCompanies : MonoBehaviour {
     /// True only while the arena is ready, the fortress is in the castle and not leaving, the run
     /// is live and a DirectorCore exists. Reconcile needs the director to spawn.
     /// </summary>
-    private bool Field => owner.ArenaReady && owner.Fortress.InCastle && !owner.Fortress.Leaving && !owner.ShuttingDown && !owner.Run.isGameOverServer && DirectorCore.instance;
+    private bool CanDeploy => owner.ArenaReady && owner.Fortress.InCastle && !owner.Fortress.Leaving && !owner.ShuttingDown && !owner.Run.isGameOverServer && DirectorCore.instance;
     private void FixedUpdate() {
         // Nothing runs during modifier selection, so deployments are neither reconciled nor
         // withdrawn and no snapshots are sent then.
@@ -237,8 +237,7 @@ internal sealed partial class GauntletCompanies : MonoBehaviour {
         // here rather than allowing abnormal disconnects to retain stale transports.
         foreach (NetworkConnection connection in requestBudgets.Keys.Where(connection => !NetworkServer.connections.Contains(connection)).ToArray()) requestBudgets.Remove(connection);
         if (owner.ShuttingDown) { if (deployments.Count > 0) WithdrawAll(); return; }
-        bool active = Field;
-        if (!active) { if (deployments.Count > 0) WithdrawAll(); }
+        if (!CanDeploy) { if (deployments.Count > 0) WithdrawAll(); }
         else Reconcile();
         // && binds tighter than ||, so this sends when something changed and 0.1 s have passed, or
         // when a second has passed whatever changed.
@@ -394,7 +393,7 @@ internal sealed partial class GauntletCompanies : MonoBehaviour {
         Accept(snapshot);
         // The snapshot goes out only when the run has a valid net id.
         if (owner.Run.netId != NetworkInstanceId.Invalid)
-            GauntletNetwork.Send(18469, snapshot);
+            GauntletNetwork.Send(GauntletNetwork.CompanyMessage, snapshot);
     }
     internal void Accept(GauntletCommandSnapshot snapshot) {
         // Each snapshot replaces all state, with no merge and no check of the sequence number.

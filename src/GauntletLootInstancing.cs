@@ -276,9 +276,9 @@ internal sealed class GauntletLootInstancing : MonoBehaviour
         foreach (var pair in owners)
         {
             // Loot owned by any local user, including split-screen players, stays visible.
-            var connectedOwner = LocalUserManager.readOnlyLocalUsersList.Any(user =>
+            var ownedLocally = LocalUserManager.readOnlyLocalUsersList.Any(user =>
                 user.cachedMaster && user.cachedMaster.netId == pair.Value);
-            if (!connectedOwner && Util.FindNetworkObject(pair.Key) is var item && item)
+            if (!ownedLocally && Util.FindNetworkObject(pair.Key) is var item && item)
             {
                 item.GetComponentsInChildren(true, renderers);
                 item.GetComponentsInChildren(true, lights);
